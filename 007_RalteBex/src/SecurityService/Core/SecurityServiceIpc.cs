@@ -239,7 +239,7 @@ namespace RalteBex.Core
                 
                 if (processId > 0 && service?._threatResponse != null)
                 {
-                    bool success = service._threatResponse.HandleThreatResponse(processId, blockThreat: true);
+                    bool success = service._threatResponse.HandleThreatResponse(processId, shouldBlock: true);
                     return new IpcResponse { Status = "ok", Message = success ? "Process terminated" : "Failed to terminate" };
                 }
                 
@@ -276,7 +276,7 @@ namespace RalteBex.Core
                 
                 if (processId > 0 && service?._threatResponse != null)
                 {
-                    bool result = service._threatResponse.HandleThreatResponse(processId, blockThreat: false);
+                    bool result = service._threatResponse.HandleThreatResponse(processId, shouldBlock: false);
                     _logger.LogInformation("HandleAllowThreat: Result={Result}", result);
                     return new IpcResponse { Status = "ok", Message = "Threat allowed" };
                 }
