@@ -481,6 +481,7 @@ namespace NordaLor
                                         continue;
                                     }
                                     Logger.Log($"OTP verification successful on server: {response.Message}", txtOutput);
+                                    _ = ServiceIpcClient.NotifyOtpVerifiedAsync();
 
                                     if (showAuthToasts)
                                     {

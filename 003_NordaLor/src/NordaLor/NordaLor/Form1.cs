@@ -483,7 +483,23 @@ namespace NordaLor
         
         private async Task CheckPendingAuthAsync()
         {
-            await Task.CompletedTask;
+            var state = await ServiceIpcClient.GetAuthStateAsync();
+            if (state != null && state.Status == "pending" && state.RequestOTP)
+            {
+                if (_isPendingAuthActive) return;
+                _isPendingAuthActive = true;
+                _pendingAuthUsername = state.Username;
+                Logger.Log($"2FA: Pending login for {state.Domain}\\{state.Username}, requesting OTP", txtOutput);
+                lastNfcAuthAt = DateTime.Now;
+                StartAuthTimer();
+                await AutoRequestOtpForAuthAsync();
+            }
+            else if (_isPendingAuthActive)
+            {
+                Logger.Log($"2FA: Pending login for {_pendingAuthUsername} ended ({state?.Status ?? "service not reachable"})", txtOutput);
+                _isPendingAuthActive = false;
+                _pendingAuthUsername = null;
+            }
         }
 
         private async Task RunCredentialProviderPipeServerAsync(CancellationToken cancellationToken)
