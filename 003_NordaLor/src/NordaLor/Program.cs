@@ -30,6 +30,10 @@ namespace NordaLor
             {
                 Application.Run(new ElevationApprovalForm());
             }
+            else if (args.Length > 0 && string.Equals(args[0], "--register-nfc", StringComparison.OrdinalIgnoreCase))
+            {
+                Application.Run(new NfcRegistrationForm());
+            }
             else
             {
                 Application.Run(new Form1());

@@ -242,7 +242,7 @@ public class NfcManager : IDisposable
         if (reader == null) return false;
 
         var aidHex = new byte[] { 0xD2, 0x76, 0x00, 0x00, 0x85, 0x01, 0x01 };
-        var apdu = new byte[7 + aidHex.Length];
+        var apdu = new byte[6 + aidHex.Length];
         apdu[0] = 0x00; // CLA
         apdu[1] = 0xA4; // INS
         apdu[2] = 0x04; // P1
