@@ -371,7 +371,7 @@ namespace NordaLor
             this.textBoxIP.Name = "textBoxIP";
             this.textBoxIP.Size = new System.Drawing.Size(159, 23);
             this.textBoxIP.TabIndex = 1;
-            this.textBoxIP.Text = "203.0.113.27";
+            this.textBoxIP.Text = "127.0.0.1";
             //
             // labelPort
             //

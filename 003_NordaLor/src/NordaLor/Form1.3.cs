@@ -16,7 +16,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using NordaLor.Windows;
 
 namespace NordaLor
 {
@@ -729,7 +728,7 @@ namespace NordaLor
 
                 // 오래된 키 정리 (2분 이상)
                 DateTime cutoff = DateTime.Now.AddMinutes(-2);
-                while (recentServerPublicKeys.Last != null && recentServerPublicKeys.Last.Value.Ts < cutoff)
+                while (recentServerPublicKeys.Last != null && recentServerPublicKeys.Last.Value.ReceivedAt < cutoff)
                 {
                     recentServerPublicKeys.RemoveLast();
                 }
@@ -855,6 +854,13 @@ namespace NordaLor
                 if (labelAuthTimer != null) labelAuthTimer.Text = "00:00";
             }
             catch { }
+        }
+
+        private void UpdateAuthTimerLabel()
+        {
+            var remaining = lastNfcAuthAt.HasValue ? authWindowDuration - (DateTime.Now - lastNfcAuthAt.Value) : TimeSpan.Zero;
+            if (authProgressBar != null) authProgressBar.Value = Math.Min(authProgressBar.Maximum, (int)Math.Max(0, Math.Ceiling(remaining.TotalSeconds)));
+            if (labelAuthTimer != null) labelAuthTimer.Text = FormatRemaining(remaining);
         }
 
         private void AuthTimer_Tick(object? sender, EventArgs e)

@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Text.Json.Serialization;
-using PCSC;
 
 namespace NordaLor
 {
@@ -157,7 +156,7 @@ namespace NordaLor
         /// </summary>
         /// <param name="message">The message to be logged.</param>
         /// <param name="output">The TextBox control for UI display.</param>
-        public static void Log(string message, TextBox output)
+        public static void Log(string message, TextBox output = null)
         {
             // Mask sensitive data before logging
             var maskedMessage = MaskSensitiveData(message);
@@ -646,6 +645,77 @@ namespace NordaLor
                 Logger.Log($"netsh 명령 실행 오류: {ex.Message}", txtOutput);
                 return (false, ex.Message);
             }
+        }
+
+        private const string WindowsUpdatePolicyKey = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+
+        private async Task CheckAndUpdateWindowsUpdateStatusAsync()
+        {
+            try
+            {
+                bool enabled = await Task.Run(() =>
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WindowsUpdatePolicyKey))
+                    {
+                        return !(key?.GetValue("NoAutoUpdate") is int noAutoUpdate && noAutoUpdate == 1);
+                    }
+                });
+
+                isUpdatingWindowsUpdateStatus = true;
+                radioButtonUpdateOn.Checked = enabled;
+                radioButtonUpdateOff.Checked = !enabled;
+                Logger.Log($"Windows Update 상태: {(enabled ? "사용" : "미사용")}", txtOutput);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"Windows Update 상태 확인 오류: {ex.Message}", txtOutput);
+            }
+            finally
+            {
+                isUpdatingWindowsUpdateStatus = false;
+            }
+        }
+
+        private void RadioButtonUpdateOn_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!isUpdatingWindowsUpdateStatus && radioButtonUpdateOn.Checked)
+                Logger.Log("Windows Update 사용 선택됨: '적용'을 누르면 반영됩니다.", txtOutput);
+        }
+
+        private void RadioButtonUpdateOff_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!isUpdatingWindowsUpdateStatus && radioButtonUpdateOff.Checked)
+                Logger.Log("Windows Update 미사용 선택됨: '적용'을 누르면 반영됩니다.", txtOutput);
+        }
+
+        private async void ButtonApplyUpdate_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                bool enable = radioButtonUpdateOn.Checked;
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(WindowsUpdatePolicyKey))
+                {
+                    key.SetValue("NoAutoUpdate", enable ? 0 : 1, RegistryValueKind.DWord);
+                }
+                Logger.Log($"Windows Update {(enable ? "사용" : "미사용")} 적용됨", txtOutput);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"Windows Update 적용 오류: {ex.Message}", txtOutput);
+            }
+            await CheckAndUpdateWindowsUpdateStatusAsync();
+        }
+
+        private async void ButtonActivateAP_Click(object sender, EventArgs e)
+        {
+            buttonActivateAP.Enabled = false;
+            var (started, output) = await RunNetshCommand("wlan set hostednetwork mode=allow");
+            if (started)
+            {
+                (started, output) = await RunNetshCommand("wlan start hostednetwork");
+            }
+            Logger.Log(started ? "AP(호스트된 네트워크) 활성화됨" : $"AP 활성화 실패: {output}", txtOutput);
+            buttonActivateAP.Enabled = true;
         }
     }
 }

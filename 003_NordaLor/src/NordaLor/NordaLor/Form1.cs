@@ -503,7 +503,7 @@ namespace NordaLor
                         CredentialProviderPipeName,
                         PipeDirection.InOut,
                         5,
-                        PipeTransmissionMode.Message,
+                        PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous);
 
                     Logger.Log($"Credential Provider pipe server waiting for connection on: {CredentialProviderPipeName}...", txtOutput);
