@@ -524,7 +524,8 @@ namespace NordaLor
 
                     Logger.Log($"Credential Provider pipe server waiting for connection on: {CredentialProviderPipeName}...", txtOutput);
 
-                    await server.WaitForConnectionAsync(cancellationToken);
+                    using (cancellationToken.Register(() => server.Dispose())) // the token alone does not end a wait off Windows
+                        await server.WaitForConnectionAsync(cancellationToken);
 
                     if (server.IsConnected)
                     {
