@@ -314,8 +314,8 @@ namespace NordaLor
                         if (nfcManager == null)
                         {
                             Logger.Log("BtnInitializeNfc_Click error: nfcManager is null", txtOutput);
-                            MessageBox.Show("NFC Manager is not initialized. Please restart the application.",
-                                "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            BeginInvoke(new Action(() => MessageBox.Show("NFC Manager is not initialized. Please restart the application.",
+                                "Error", MessageBoxButtons.OK, MessageBoxIcon.Error)));
                             return;
                         }
 
@@ -329,8 +329,8 @@ namespace NordaLor
                         if (nfcManager.IsConnected)
                         {
                             Logger.Log("NFC reader already initialized", txtOutput);
-                            MessageBox.Show("NFC reader is already initialized and ready.",
-                                "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            BeginInvoke(new Action(() => MessageBox.Show("NFC reader is already initialized and ready.",
+                                "Information", MessageBoxButtons.OK, MessageBoxIcon.Information)));
                             return;
                         }
 
@@ -340,8 +340,8 @@ namespace NordaLor
                         if (nfcManager.IsConnected == false)
                         {
                             Logger.Log("Failed to initialize NFC reader", txtOutput);
-                            MessageBox.Show("Failed to initialize NFC reader. Please check the connection and try again.",
-                                "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            BeginInvoke(new Action(() => MessageBox.Show("Failed to initialize NFC reader. Please check the connection and try again.",
+                                "Error", MessageBoxButtons.OK, MessageBoxIcon.Error)));
                             return;
                         }
 
@@ -352,16 +352,16 @@ namespace NordaLor
                         UpdateConnectionStatus();
 
                         // Show success message with instructions
-                        MessageBox.Show("NFC reader initialized successfully.\n\nPlease place your Galaxy S24 Ultra in HCE mode on the reader.",
-                            "NFC Ready", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        BeginInvoke(new Action(() => MessageBox.Show("NFC reader initialized successfully.\n\nPlease place your Galaxy S24 Ultra in HCE mode on the reader.",
+                            "NFC Ready", MessageBoxButtons.OK, MessageBoxIcon.Information)));
 
                         Logger.Log("Waiting for NFC card detection...", txtOutput);
                     }
                     catch (Exception ex)
                     {
                         Logger.Log($"NFC initialization error: {ex.Message} | StackTrace: {ex.StackTrace}", txtOutput);
-                        MessageBox.Show($"NFC initialization error: {ex.Message}",
-                            "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        BeginInvoke(new Action(() => MessageBox.Show($"NFC initialization error: {ex.Message}",
+                            "Error", MessageBoxButtons.OK, MessageBoxIcon.Error)));
                     }
                     finally
                     {
