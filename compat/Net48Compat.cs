@@ -109,4 +109,22 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
     }
 }
+
+namespace System.Windows.Forms
+{
+    internal static class TextBoxCompat
+    {
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> Placeholders = new();
+
+        extension(TextBox textBox)
+        {
+            /// <summary>net48 has no cue banner: the text is kept, nothing is drawn.</summary>
+            public string PlaceholderText
+            {
+                get => Placeholders.TryGetValue(textBox, out var text) ? text : "";
+                set { Placeholders.Remove(textBox); Placeholders.Add(textBox, value); }
+            }
+        }
+    }
+}
 #endif

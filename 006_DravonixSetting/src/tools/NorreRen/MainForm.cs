@@ -263,7 +263,7 @@ public class MainForm : Form
             var bytes = System.Text.Encoding.UTF8.GetBytes(json);
             await stream.WriteAsync(bytes, cts.Token);
             await stream.FlushAsync(cts.Token);
-            using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, true, leaveOpen: true);
+            using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, true, 1024, leaveOpen: true);
             var reply = await reader.ReadLineAsync(cts.Token);
             if (string.Equals(reply, "OK", StringComparison.OrdinalIgnoreCase))
             {
