@@ -65,7 +65,7 @@ public class BravaTroTests
     }
 
     [Fact]
-    public async Task BravaTro_StartsLogsAndAnswersPingAndServiceStatusFromConfig()
+    public async Task BravaTro_StartsLogsAnswersPingAndServiceStatusFromConfig_AndLogsRalteBexThreats()
     {
         using var run = new BravaTroRun();
         await run.StartAsync("{}", """{"ServerIp":"127.0.0.1","EspDeviceAuthTcpPort":3225,"RequireEspTcpPortForDeviceProof":true,"ElevationTicketTtlSeconds":60,"ElevationTicketDeviceProofMaxAgeMinutes":7}""");
@@ -80,6 +80,12 @@ public class BravaTroTests
         Assert.False(status.WifiConnected);
         Assert.Null(status.LastDeviceProofUtc);
         Assert.Contains("TCP listener started on port 2224", run.Log);
+
+        using var ralteBex = new RalteBex.Core.SecurityServiceIpc(Microsoft.Extensions.Logging.Abstractions.NullLogger<RalteBex.Core.SecurityServiceIpc>.Instance);
+        await ralteBex.SendThreatNotificationAsync(new RalteBex.Models.ThreatEvent { ProcessName = "evil.exe", Description = "blacklisted" });
+        await Task.Delay(500);
+        Assert.Contains("RalteBex threat notification: {\"Type\":\"ThreatDetected\"", run.Log);
+        Assert.Contains("evil.exe", run.Log);
     }
 
     [Fact]
