@@ -128,26 +128,3 @@ namespace System.Windows.Forms
     }
 }
 #endif
-#if NETFRAMEWORK && WINFORMS
-namespace System.Windows.Forms
-{
-    internal static class TextBoxCompat
-    {
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> Placeholders = new();
-
-        extension(TextBox textBox)
-        {
-            /// <summary>net48's TextBox has no placeholder: the text is kept per box (not drawn).</summary>
-            public string PlaceholderText
-            {
-                get => Placeholders.TryGetValue(textBox, out var text) ? text : string.Empty;
-                set
-                {
-                    Placeholders.Remove(textBox);
-                    Placeholders.Add(textBox, value ?? string.Empty);
-                }
-            }
-        }
-    }
-}
-#endif
