@@ -17,8 +17,10 @@ public sealed class NordaLorServiceTests : IDisposable
     private readonly string oldCwd = Environment.CurrentDirectory;
     private readonly List<Process> processes = new();
     private readonly StringBuilder output = new();
+    private static readonly Control Ui = StartUiThread();
+    private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+    private object previousInvokeControl;
     private Form form;
-    private Thread ui;
 
     public NordaLorServiceTests() => Environment.CurrentDirectory = dir; // the programs' C:\... files land here
 
@@ -165,22 +167,31 @@ public sealed class NordaLorServiceTests : IDisposable
 
     private void StartForm(Func<Form> create)
     {
-        var shown = new ManualResetEventSlim();
-        ui = new Thread(() =>
+        Ui.Invoke(new Action(() =>
         {
-            // Mono posts every WinForms await continuation to one static control made on the first UI thread: make it here.
-            var invoke = new Control();
-            invoke.CreateControl();
-            if (WindowsFormsSynchronizationContext.AutoInstall)
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, invoke);
+            previousInvokeControl = InvokeControl.GetValue(null);
+            InvokeControl.SetValue(null, Ui); // Mono posts every WinForms await continuation to this one static control
             form = create();
-            form.Shown += (_, _) => shown.Set();
-            Application.Run(form);
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(shown.Wait(TimeSpan.FromSeconds(60)));
+            form.Show();
+        }));
         if (form is Form1) WaitFor(() => Log.Contains("Form loaded successfully"), 60);
+    }
+
+    private static Control StartUiThread()
+    {
+        Control control = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            control.CreateControl();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control;
     }
 
     private T Field<T>(string name) => (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
@@ -213,7 +224,7 @@ public sealed class NordaLorServiceTests : IDisposable
         if (form != null)
         {
             try { form.Invoke(new Action(form.Close)); } catch (Exception) { }
-            ui.Join(TimeSpan.FromSeconds(30));
+            InvokeControl.SetValue(null, previousInvokeControl);
         }
         foreach (var p in processes.Where(p => !p.HasExited))
         {
