@@ -137,6 +137,7 @@ namespace NordaLor
 
                         await tcpStream.WriteAsync(requestBytes, 0, requestBytes.Length);
                         await tcpStream.FlushAsync();
+                        lastVerifySentOtp = otp;
                         Logger.Log($"Auto-verified OTP after NFC read: {otp}", txtOutput);
                     }
                     catch (Exception ex)

@@ -1,0 +1,273 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using NordaLor;
+using Xunit;
+
+namespace Security.Tests.Net48;
+
+/// <summary>NordaLor's window driven through its own buttons, against stubs/sirius_q.py, stubs/sc.exe and stubs/netsh.exe.</summary>
+public sealed class NordaLorTests : IDisposable
+{
+    private static readonly string Repo = FindRepo();
+    private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nordalor-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly StringBuilder serverLog = new();
+    private Process server;
+    private static readonly Control Ui = StartUiThread();
+    private Form1 form;
+
+    static NordaLorTests()
+    {
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "nordalor-test-registry"));
+        // The program's C:\... log/config names are relative here, and its timers log on after a form closes.
+        Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nordalor-test-cwd")).FullName;
+    }
+
+    public NordaLorTests()
+    {
+        Environment.SetEnvironmentVariable("STUB_STATE_DIR", dir);
+        StartServer();
+    }
+
+    [Fact]
+    public void Start_OpensConnectsAndHeartbeats()
+    {
+        Start();
+        Assert.Equal("TCP: Connected, NFC: Disconnected", On(() => Field<Label>("labelConnection").Text));
+        WaitFor(() => Log.Contains("Heartbeat response received (Alive)"));
+        Assert.Contains("\"Command\":\"Heartbeat\",\"UserId\":\"testUser\"", ServerLog);
+    }
+
+    [Fact]
+    public void GenOtp_DecryptsPlotsAndAutoVerifies_WrongKeyDoesNotDecrypt()
+    {
+        Start();
+        Click("buttonGenerate");
+        WaitFor(() => Regex.IsMatch(Text("textBoxOTP"), "^[0-9]{10}$"));
+        string otp = Text("textBoxOTP");
+        Assert.Contains(otp, On(() => Field<OtpManager>("otpManager").GetOtps()));
+        WaitFor(() => Log.Contains("OTP verification successful on server"));
+        Assert.Contains($"\"Otp\":\"{otp}\"", ServerLog); // the auto-Verify request the stand-in checked
+
+        On(() => Field<TextBox>("textBoxEncKey").Text = "1234567890");
+        Click("buttonGenerate");
+        WaitFor(() => Log.Contains("OTP decryption failed"));
+        Assert.Contains("PublicKey decryption failed", Log);
+        Assert.Equal(otp, Text("textBoxOTP"));
+    }
+
+    [Fact]
+    public void Verify_SucceedsForLatestOtp_BlockedForStaleOtpOrOutsideWindow()
+    {
+        Start();
+        Click("buttonGenerate");
+        WaitFor(() => Count("OTP verification successful on server") == 1);
+        Click("buttonVerify");
+        WaitFor(() => Count("OTP verification successful on server") == 2);
+        Click("buttonGenerate"); // the next OTP's auto-Verify is still accepted after a manual Verify
+        WaitFor(() => Count("OTP verification successful on server") == 3);
+        string latest = Text("textBoxOTP");
+
+        On(() => Field<TextBox>("textBoxOTP").Text = latest == "1111111111" ? "2222222222" : "1111111111");
+        Click("buttonVerify");
+        WaitFor(() => Log.Contains("Verification blocked: OTP does not match the latest server OTP."));
+
+        On(() => Field<TextBox>("textBoxOTP").Text = latest);
+        Do(() => typeof(Form1).GetField("lastNfcAuthAt", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, DateTime.Now.AddMinutes(-2)));
+        Click("buttonVerify");
+        WaitFor(() => Log.Contains("Verification blocked: Authentication time window expired."));
+        Assert.Equal(3, Count("OTP verification successful on server"));
+    }
+
+    [Fact]
+    public void TenOtps_PlotsTen_ClearEmptiesEverything()
+    {
+        Start();
+        Click("buttonGenerate");
+        WaitFor(() => Text("textBoxOTP").Length == 10);
+        Click("buttonFetch10OTPs");
+        WaitFor(() => On(() => Field<OtpManager>("otpManager").Count == 10 && Field<OtpManager>("otpManager")[9] == Text("textBoxOTP")), 30);
+        Assert.Equal(11, Regex.Matches(ServerLog, "\"Command\": \"Generate\"").Count);
+
+        Click("buttonClear");
+        WaitFor(() => On(() => Field<OtpManager>("otpManager").Count) == 0);
+        Assert.Equal("", Text("textBoxOTP"));
+        Assert.DoesNotContain("Fetching 10 OTPs", Log);
+        Assert.Null(On(() => typeof(Form1).GetField("lastNfcAuthAt", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)));
+        Assert.Equal("00:00", On(() => Field<Label>("labelAuthTimer").Text));
+    }
+
+    [Fact]
+    public void ConnectButton_TogglesConnection_ReportsMissingServer()
+    {
+        Start();
+        Click("buttonConnect");
+        WaitFor(() => Text("buttonConnect") == "재접속");
+        Assert.Equal("Disconnected", On(() => Field<Label>("labelConnection").Text));
+        Click("buttonConnect");
+        WaitFor(() => Text("buttonConnect") == "연결 끊기");
+        Assert.Equal("TCP: Connected, NFC: Disconnected", On(() => Field<Label>("labelConnection").Text));
+
+        Click("buttonConnect");
+        WaitFor(() => Text("buttonConnect") == "재접속");
+        StopServer();
+        Click("buttonConnect");
+        WaitFor(() => Regex.Matches(Log, "Socket error connecting to 127.0.0.1:2223").Count == 3, 20);
+        Assert.Equal("재접속", Text("buttonConnect"));
+        Assert.Equal("Disconnected", On(() => Field<Label>("labelConnection").Text));
+    }
+
+    [Fact]
+    public void RegUnreg_WindowsUpdate_ActivateAp()
+    {
+        string fakeService = Path.Combine(Application.StartupPath, "BravaTro.exe");
+        File.WriteAllText(fakeService, "#!/bin/sh\nexec sleep 120\n"); // the service binary Reg looks for beside the program
+        Process.Start("chmod", $"+x \"{fakeService}\"").WaitForExit();
+        try
+        {
+            Start();
+            Click("buttonRegisterService");
+            Assert.Equal("Success", CloseMessageBox());
+            Assert.Contains("STATE              : 4  RUNNING", Run("sc.exe", "query BravaTro"));
+            Click("buttonUnregisterService");
+            Assert.Equal("Success", CloseMessageBox());
+            Assert.Contains("does not exist", Run("sc.exe", "query BravaTro"));
+        }
+        finally
+        {
+            File.Delete(fakeService);
+        }
+
+        const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+        On(() => Field<RadioButton>("radioButtonUpdateOff").Checked = true);
+        Click("buttonApplyUpdate");
+        WaitFor(() => Log.Contains("Windows Update 상태: 미사용"));
+        using (var key = Registry.LocalMachine.OpenSubKey(au))
+            Assert.Equal(1, key.GetValue("NoAutoUpdate"));
+        using (var key = Registry.LocalMachine.CreateSubKey(au))
+            key.SetValue("NoAutoUpdate", 0, RegistryValueKind.DWord);
+        On(() => typeof(Form1).GetMethod("CheckAndUpdateWindowsUpdateStatusAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null));
+        WaitFor(() => On(() => Field<RadioButton>("radioButtonUpdateOn").Checked && !Field<RadioButton>("radioButtonUpdateOff").Checked));
+
+        Click("buttonActivateAP");
+        WaitFor(() => Log.Contains("AP(호스트된 네트워크) 활성화됨"));
+        Assert.Contains("Status                 : Started", Run("netsh.exe", "wlan show hostednetwork"));
+    }
+
+    private void StartServer()
+    {
+        server = new Process
+        {
+            StartInfo = new ProcessStartInfo("/usr/bin/python3", $"\"{Path.Combine(Repo, "stubs", "sirius_q.py")}\" --port 2223")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            }
+        };
+        server.OutputDataReceived += (_, e) => { lock (serverLog) serverLog.AppendLine(e.Data); };
+        server.Start();
+        server.BeginOutputReadLine();
+        WaitFor(() => ServerLog.Contains("listening"));
+    }
+
+    private void StopServer()
+    {
+        if (server != null && !server.HasExited)
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
+    private void Start()
+    {
+        Ui.Invoke(new Action(() =>
+        {
+            form = new Form1();
+            form.Show();
+        }));
+        WaitFor(() => Log.Contains("Form loaded successfully"), 60);
+    }
+
+    /// <summary>One UI thread for the whole run: Mono's WindowsFormsSynchronizationContext posts to the first one.</summary>
+    private static Control StartUiThread()
+    {
+        Control control = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            control.CreateControl();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control;
+    }
+
+    private string CloseMessageBox()
+    {
+        Form box = null;
+        WaitFor(() => (box = On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null, 30);
+        string caption = On(() => box.Text);
+        Do(box.Close);
+        return caption;
+    }
+
+    private static string Run(string file, string args)
+    {
+        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
+    private T Field<T>(string name) => (T)typeof(Form1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+    private T On<T>(Func<T> f) => (T)form.Invoke(f);
+    private string Text(string control) => On(() => Field<Control>(control).Text);
+    private void Do(Action a) => form.Invoke(a);
+    private void Click(string button) => Do(() => Field<Button>(button).PerformClick());
+    private string Log => Text("txtOutput");
+    private int Count(string text) => Regex.Matches(Log, Regex.Escape(text)).Count;
+    private string ServerLog { get { lock (serverLog) return serverLog.ToString(); } }
+
+    private static void WaitFor(Func<bool> condition, int seconds = 15)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < until, "timed out");
+            Thread.Sleep(100);
+        }
+    }
+
+    private static string FindRepo()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "Security.sln"))) d = d.Parent;
+        return d.FullName;
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            if (form != null)
+            {
+                Do(Field<System.Windows.Forms.Timer>("authTimer").Stop); // not among the form's components, it would tick on
+                Do(form.Close);
+            }
+        }
+        finally
+        {
+            StopServer();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+}
