@@ -213,10 +213,10 @@ public class DravonixSecurityWindowsService : BackgroundService
         return new
         {
             Status = "Active",
-            ActiveProcesses = activeProcesses,
+            ProtectedProcesses = activeProcesses,
             ThreatsBlocked = _threatsBlocked,
             LastThreat = _lastThreat,
-            Level = _config?.BlockUnknownProcesses == true ? "FULL_SECURE" : "NORMAL"
+            SecurityLevel = _config?.BlockUnknownProcesses == true ? "FULL_SECURE" : "NORMAL"
         };
     }
     

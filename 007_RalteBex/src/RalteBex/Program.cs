@@ -88,7 +88,7 @@ namespace RalteBex
                 {
                     logging.ClearProviders();
                     logging.AddConsole();
-                    logging.AddEventLog();
+                    if (OperatingSystem.IsWindows()) logging.AddEventLog();
                     logging.AddProvider(new FileLoggerProvider(logFilePath));
                     logging.SetMinimumLevel(LogLevel.Information);
                 })

@@ -53,7 +53,7 @@ public class SecurityServiceClient : IDisposable
 
         try
         {
-            using var reader = new StreamReader(_pipeClient, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);
+            using var reader = new StreamReader(_pipeClient, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
 
             string? line;
             while (!_isDisposed && _pipeClient.IsConnected && (line = await reader.ReadLineAsync()) != null)
@@ -98,7 +98,7 @@ public class SecurityServiceClient : IDisposable
         
         try
         {
-            if (message.TryGetProperty("Command", out var cmd))
+            if (message.TryGetProperty("Type", out var cmd))
             {
                 // 위협 이벤트
                 if (cmd.GetString() == "ThreatDetected")
@@ -211,7 +211,7 @@ public class SecurityServiceClient : IDisposable
                 }
             }
 
-            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
+            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
             var request = JsonSerializer.Serialize(new { Command = "GetSecurityStatus" });
             await writer.WriteLineAsync(request);
         }
@@ -235,7 +235,7 @@ public class SecurityServiceClient : IDisposable
                 }
             }
 
-            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
+            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
             var request = JsonSerializer.Serialize(new { Command = "GetProtectedProcesses" });
             await writer.WriteLineAsync(request);
         }
@@ -259,10 +259,10 @@ public class SecurityServiceClient : IDisposable
                 }
             }
 
-            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
+            using var writer = new StreamWriter(_pipeClient, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
             var request = JsonSerializer.Serialize(new { 
                 Command = shouldBlock ? "BlockThreat" : "AllowThreat", 
-                ProcessId = processId 
+                Parameters = new { ProcessId = processId }
             });
             await writer.WriteLineAsync(request);
         }

@@ -109,7 +109,7 @@ public class MainForm : Form
         _ = Task.Run(async () =>
         {
             await Task.Delay(3000); // 서비스 초기화 대기
-            LoadInitialData();
+            Invoke(new Action(LoadInitialData));
         });
 
         // 주기적 업데이트 타이머

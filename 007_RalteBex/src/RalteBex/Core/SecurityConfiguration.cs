@@ -34,7 +34,7 @@ namespace RalteBex.Core
             try
             {
                 var dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }
@@ -76,7 +76,7 @@ namespace RalteBex.Core
             try
             {
                 var dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }

@@ -11,7 +11,7 @@ using RalteBex.Models;
 
 namespace RalteBex.Services;
 
-public class ApiHookDetector : IDisposable
+public partial class ApiHookDetector : IDisposable
 {
     private readonly ILogger<ApiHookDetector> _logger;
     private readonly SecurityConfiguration _config;
@@ -29,6 +29,7 @@ public class ApiHookDetector : IDisposable
         "user32.dll!SetWinEventHook"
     };
 
+#if WINDOWS
     [DllImport("kernel32.dll")]
     private static extern bool ReadProcessMemory(
         IntPtr hProcess,
@@ -36,6 +37,7 @@ public class ApiHookDetector : IDisposable
         [Out] byte[] lpBuffer,
         int dwSize,
         out int lpNumberOfBytesRead);
+#endif
 
     [DllImport("dbghelp.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool SymInitialize(

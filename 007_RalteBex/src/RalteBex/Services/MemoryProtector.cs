@@ -12,7 +12,7 @@ namespace RalteBex.Services;
 /// <summary>
 /// Memory protector against code injection and tampering
 /// </summary>
-public class MemoryProtector : IDisposable
+public partial class MemoryProtector : IDisposable
 {
     private readonly ILogger<MemoryProtector> _logger;
     private readonly SecurityConfiguration _config;
@@ -21,6 +21,7 @@ public class MemoryProtector : IDisposable
     private readonly object _snapshotLock = new();
     private bool _isDisposed;
 
+#if WINDOWS
     // P/Invoke for memory reading
     [DllImport("kernel32.dll")]
     private static extern bool ReadProcessMemory(
@@ -36,6 +37,7 @@ public class MemoryProtector : IDisposable
         IntPtr lpAddress,
         out MEMORY_BASIC_INFORMATION lpBuffer,
         uint dwLength);
+#endif
 
     /// <summary>
     /// Memory region information returned by VirtualQueryEx

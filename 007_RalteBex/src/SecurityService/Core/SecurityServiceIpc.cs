@@ -55,7 +55,7 @@ namespace RalteBex.Core
                         PipeName,
                         PipeDirection.InOut,
                         5,
-                        PipeTransmissionMode.Message,
+                        PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous);
 
                     _logger.LogInformation("Waiting for IPC client connection on pipe: {PipeName}...", PipeName);
@@ -307,9 +307,9 @@ namespace RalteBex.Core
             return new
             {
                 Status = "Active",
-                ProtectedProcessCount = System.Diagnostics.Process.GetProcesses().Length,
-                ThreatCount = 0,
-                LastScan = DateTime.MinValue,
+                ProtectedProcesses = System.Diagnostics.Process.GetProcesses().Length,
+                ThreatsBlocked = 0,
+                LastThreat = DateTime.MinValue,
                 SecurityLevel = "NORMAL"
             };
         }
