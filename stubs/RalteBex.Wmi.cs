@@ -35,7 +35,7 @@ public class ManagementObject : ManagementBaseObject
             process.Properties["CommandLine"] = File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ').TrimEnd();
             return process;
         }
-        catch (IOException)
+        catch (Exception) // gone or going: no stat/cmdline to read
         {
             return null;
         }
@@ -152,10 +152,7 @@ public class ManagementEventWatcher : IDisposable
                 now[pid] = File.ReadLines($"/proc/{pid}/maps").Select(l => l.Split(' ', 6, StringSplitOptions.RemoveEmptyEntries))
                     .Where(f => f.Length == 6 && f[1][2] == 'x' && f[5].StartsWith('/')).Select(f => f[5]).ToHashSet();
             }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
+            catch (Exception) // gone, or not ours to read
             {
             }
         }

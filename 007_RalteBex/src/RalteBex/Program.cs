@@ -29,6 +29,7 @@ namespace RalteBex
     
     public class FileLogger : ILogger
     {
+        private static readonly object _fileLock = new object();
         private readonly string _categoryName;
         private readonly string _logFilePath;
         
@@ -60,6 +61,7 @@ namespace RalteBex
                     logMessage += $"\n{exception}";
                 }
                 
+                lock (_fileLock)
                 File.AppendAllText(_logFilePath, logMessage + Environment.NewLine);
             }
             catch
