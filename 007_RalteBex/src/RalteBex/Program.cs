@@ -29,6 +29,7 @@ namespace RalteBex
     
     public class FileLogger : ILogger
     {
+        private static readonly object _fileLock = new object();
         private readonly string _categoryName;
         private readonly string _logFilePath;
         
@@ -60,6 +61,7 @@ namespace RalteBex
                     logMessage += $"\n{exception}";
                 }
                 
+                lock (_fileLock)
                 File.AppendAllText(_logFilePath, logMessage + Environment.NewLine);
             }
             catch
@@ -88,7 +90,7 @@ namespace RalteBex
                 {
                     logging.ClearProviders();
                     logging.AddConsole();
-                    logging.AddEventLog();
+                    if (OperatingSystem.IsWindows()) logging.AddEventLog();
                     logging.AddProvider(new FileLoggerProvider(logFilePath));
                     logging.SetMinimumLevel(LogLevel.Information);
                 })
