@@ -187,6 +187,7 @@ public sealed class NordaLorTests : IDisposable
     {
         Ui.Invoke(new Action(() =>
         {
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Ui); // another class may have run forms first
             form = new Form1();
             form.Show();
         }));
