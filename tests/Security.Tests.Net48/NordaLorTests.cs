@@ -108,6 +108,7 @@ public sealed class NordaLorTests : IDisposable
         Click("buttonConnect");
         WaitFor(() => Text("buttonConnect") == "재접속");
         Assert.Equal("Disconnected", On(() => Field<Label>("labelConnection").Text));
+        WaitFor(() => Log.Contains("Exiting ReceiveServerOtp")); // the old receive loop is done, as at a user's pace
         Click("buttonConnect");
         WaitFor(() => Text("buttonConnect") == "연결 끊기");
         Assert.Equal("TCP: Connected, NFC: Disconnected", On(() => Field<Label>("labelConnection").Text));
