@@ -29,6 +29,42 @@ public static class MasterKeyEnvelope
         return blob[Magic.Length] == FormatVersion;
     }
 
+    /// <summary>Seals the 32-byte master key with the password (PBKDF2-SHA256 → AES-256-GCM), in the layout <see cref="Unprotect"/> reads.</summary>
+    public static byte[] Protect(ReadOnlySpan<byte> masterKey32, string password)
+    {
+        if (masterKey32.Length != MasterKeySize)
+            throw new ArgumentException("Master key must be 32 bytes.", nameof(masterKey32));
+        ArgumentNullException.ThrowIfNull(password);
+
+        var envelope = new byte[EnvelopeByteLength];
+        Magic.CopyTo(envelope);
+        envelope[Magic.Length] = FormatVersion;
+        var p = Magic.Length + 1;
+        var salt = envelope.AsSpan(p, SaltSize);
+        RandomNumberGenerator.Fill(salt);
+        p += SaltSize;
+        var nonce = envelope.AsSpan(p, NonceSize);
+        RandomNumberGenerator.Fill(nonce);
+        p += NonceSize;
+        var tag = envelope.AsSpan(p, TagSize);
+        p += TagSize;
+
+        var pass = Encoding.UTF8.GetBytes(password);
+        Span<byte> derived = stackalloc byte[MasterKeySize];
+        try
+        {
+            Rfc2898DeriveBytes.Pbkdf2(pass, salt, derived, Pbkdf2Iterations, HashAlgorithmName.SHA256);
+            using var aesGcm = new AesGcm(derived, TagSize);
+            aesGcm.Encrypt(nonce, masterKey32, envelope.AsSpan(p, MasterKeySize), tag);
+            return envelope;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(derived);
+            CryptographicOperations.ZeroMemory(pass);
+        }
+    }
+
     /// <param name="envelope">Read-only span of envelope bytes.</param>
     /// <returns>32-byte master key.</returns>
     public static byte[] Unprotect(ReadOnlySpan<byte> envelope, string password)
