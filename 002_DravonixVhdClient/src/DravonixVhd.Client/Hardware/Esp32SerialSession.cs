@@ -16,14 +16,9 @@ public sealed class Esp32SerialSession : IDisposable
         _baudRate = baudRate;
     }
 
+    /// <summary>Opens the port afresh (a handle left open by a failed attempt may belong to a device since unplugged).</summary>
     public void Open()
     {
-        if (_port is { IsOpen: true })
-        {
-            _port.DiscardInBuffer();
-            return;
-        }
-
         ClosePort();
         _port = new SerialPort(_portName, _baudRate) { ReadTimeout = 5000, WriteTimeout = 5000 };
         _port.Open();
