@@ -30,6 +30,7 @@ public sealed class VhdClientTests : IDisposable
         if (!path.StartsWith(Path.Combine(Stubs, "bin")))
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + path);
         Environment.SetEnvironmentVariable("DRAVONIX_STANDIN_DISKS", Path.Combine(_dir, "disks.json"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir); // the stored master password cache
         WriteSettings(10);
     }
 
@@ -159,7 +160,8 @@ public sealed class VhdClientTests : IDisposable
         }
         finally
         {
-            form.Invoke(new Action(form.Close));
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel).Reverse().ToList())
+                open.Invoke(new Action(open.Close));
             Assert.True(exited.Wait(30000));
         }
     }
