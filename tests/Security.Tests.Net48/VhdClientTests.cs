@@ -51,21 +51,29 @@ public sealed class VhdClientTests : IDisposable
         return p;
     }
 
-    /// <summary>Runs the CLI; typed lines go in through a pty (`script`) the way a user types at the password prompts.</summary>
+    /// <summary>Runs the CLI; typed lines go in through a pty (`script`) at each password prompt, as a user types them.</summary>
     (int Code, string Output) Cli(string args, params string[] typed)
     {
         var p = typed.Length == 0 ? Start("mono", $"\"{Exe}\" {args}") : Start("script", $"-qec \"mono '{Exe}' {args}\" /dev/null");
         var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEndAsync();
-        foreach (var line in typed)
+        var output = new StringBuilder();
+        var reader = Task.Run(() =>
         {
-            Thread.Sleep(2000);
-            p.StandardInput.Write(line + "\r");
+            var buffer = new char[256];
+            for (int n; (n = p.StandardOutput.Read(buffer, 0, buffer.Length)) > 0;)
+                lock (output) output.Append(buffer, 0, n);
+        });
+        for (var i = 0; i < typed.Length; i++)
+        {
+            Until(() => { lock (output) return Regex.Matches(output.ToString(), ": ").Count > i ? "" : null; });
+            Thread.Sleep(1000);
+            p.StandardInput.Write(typed[i] + "\r");
             p.StandardInput.Flush();
         }
 
         Assert.True(p.WaitForExit(60000));
-        return (p.ExitCode, output.Result + err.Result);
+        reader.Wait(10000);
+        lock (output) return (p.ExitCode, output + err.Result);
     }
 
     string Provision()
@@ -158,12 +166,27 @@ public sealed class VhdClientTests : IDisposable
         {
             drive(form);
         }
-        finally
+        catch
         {
-            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel).Reverse().ToList())
-                open.Invoke(new Action(open.Close));
-            Assert.True(exited.Wait(30000));
+            CloseAll();
+            exited.Wait(30000);
+            throw;
         }
+
+        CloseAll();
+        Assert.True(exited.Wait(30000), "Program.Main did not return");
+    }
+
+    static void CloseAll()
+    {
+        foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel).Reverse().ToList())
+            open.Invoke(new Action(() =>
+            {
+                if (open.Modal)
+                    open.DialogResult = DialogResult.Cancel;
+                else
+                    open.Close();
+            }));
     }
 
     static T Get<T>(object owner, string field) => (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
@@ -190,16 +213,18 @@ public sealed class VhdClientTests : IDisposable
     // ---- the exe's own main window with the ESP32 pty device (LD_PRELOAD shim), clicked with xdotool ----
 
     string _window = "";
+    readonly StringBuilder _appOutput = new();
 
-    Process StartMainWindow(string shim)
+    void StartMainWindow(string shim)
     {
         var p = Start("mono", $"\"{Exe}\"", psi => psi.EnvironmentVariables["LD_PRELOAD"] = shim);
         p.StandardInput.Close();
+        p.OutputDataReceived += (_, e) => { lock (_appOutput) _appOutput.AppendLine(e.Data); };
+        p.BeginOutputReadLine();
         var search = Start("xdotool", "search --sync --name \"Dravonix VHD Secure Folder\"");
         Assert.True(search.WaitForExit(60000));
         _window = search.StandardOutput.ReadLine()!;
         NextLog("Command=STATUS");
-        return p;
     }
 
     /// <summary>Main tab buttons: 상태 새로고침 x=76, 보안 폴더 열기 x=238, 잠그기 x=388.</summary>
@@ -277,7 +302,7 @@ public sealed class VhdClientTests : IDisposable
         var hex = Provision();
         CreateVhdWithWizard();
         var (stranger, shim) = PlugEsp32(new string('7', 64));
-        var app = StartMainWindow(shim);
+        StartMainWindow(shim);
 
         ClickMain(238);
         Assert.Contains("msg=HMAC verification failed.", NextLog("Command=OPEN"));
@@ -291,7 +316,7 @@ public sealed class VhdClientTests : IDisposable
         Assert.EndsWith("success=True state=Unlocked msg=Opened", NextLog("Command=OPEN"));
         Assert.Contains("\"DriveLetter\": \"F\"", StandInDisks);
         Assert.Contains("\"Unlocked\": true", StandInDisks);
-        Until(() => app.StandardOutput.ReadLine() is { } l && l.Contains(@"explorer.exe: open F:\") ? l : null);
+        Until(() => { lock (_appOutput) return _appOutput.ToString().Contains(@"explorer.exe: open F:\") ? "" : null; });
     }
 
     [Fact]
