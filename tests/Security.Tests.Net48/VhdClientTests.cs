@@ -27,8 +27,8 @@ public sealed class VhdClientTests : IDisposable
     {
         Directory.CreateDirectory(_dir);
         var path = Environment.GetEnvironmentVariable("PATH")!;
-        if (!path.StartsWith(Path.Combine(Stubs, "bin")))
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + path);
+        if (!path.StartsWith(Path.Combine(Stubs, "path")))
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "path") + ":" + path);
         Environment.SetEnvironmentVariable("DRAVONIX_STANDIN_DISKS", Path.Combine(_dir, "disks.json"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir); // the stored master password cache
         WriteSettings(10);

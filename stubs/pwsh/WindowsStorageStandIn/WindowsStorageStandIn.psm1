@@ -3,7 +3,7 @@
 # and BitLocker password protector (salted SHA-256), read with .NET file calls so a Windows path like C:\x\secure.vhd
 # names the same (relative) file as in the Mono client. Which images are attached, at which drive letter and whether
 # unlocked is kept in one state file ($env:DRAVONIX_STANDIN_DISKS, default <temp>/dravonix-standin-disks.json).
-# Loaded by module auto-loading: stubs/bin/powershell.exe puts this folder on PSModulePath.
+# Loaded by module auto-loading: stubs/path/powershell.exe puts this folder on PSModulePath.
 
 function StateFile { if ($env:DRAVONIX_STANDIN_DISKS) { $env:DRAVONIX_STANDIN_DISKS } else { Join-Path ([IO.Path]::GetTempPath()) 'dravonix-standin-disks.json' } }
 function Read-State { $f = StateFile; if ([IO.File]::Exists($f)) { [IO.File]::ReadAllText($f) | ConvertFrom-Json -AsHashtable } else { @{} } }
