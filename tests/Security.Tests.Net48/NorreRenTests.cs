@@ -45,9 +45,6 @@ public class NorreRenTests
         Directory.CreateDirectory(dir);
         var previous = Environment.CurrentDirectory;
         Environment.CurrentDirectory = dir; // C:\Dravonix\... are file names in the current directory
-        var invoke = new Control(); // Mono posts every await continuation to one static control: make it on this test's thread
-        invoke.CreateControl();
-        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, invoke);
         try { test(dir); }
         finally { Environment.CurrentDirectory = previous; }
     }
