@@ -17,9 +17,7 @@ public sealed class NordaLorServiceTests : IDisposable
     private readonly string oldCwd = Environment.CurrentDirectory;
     private readonly List<Process> processes = new();
     private readonly StringBuilder output = new();
-    private static readonly Control Ui = StartUiThread();
-    private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-    private object previousInvokeControl;
+    private static readonly Control Ui = UiThread.Control;
     private Form form;
 
     public NordaLorServiceTests() => Environment.CurrentDirectory = dir; // the programs' C:\... files land here
@@ -169,29 +167,11 @@ public sealed class NordaLorServiceTests : IDisposable
     {
         Ui.Invoke(new Action(() =>
         {
-            previousInvokeControl = InvokeControl.GetValue(null);
-            InvokeControl.SetValue(null, Ui); // Mono posts every WinForms await continuation to this one static control
+            UiThread.OwnContinuations();
             form = create();
             form.Show();
         }));
         if (form is Form1) WaitFor(() => Log.Contains("Form loaded successfully"), 60);
-    }
-
-    private static Control StartUiThread()
-    {
-        Control control = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            control = new Control();
-            control.CreateControl();
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return control;
     }
 
     private T Field<T>(string name) => (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
@@ -224,7 +204,6 @@ public sealed class NordaLorServiceTests : IDisposable
         if (form != null)
         {
             try { form.Invoke(new Action(form.Close)); } catch (Exception) { }
-            InvokeControl.SetValue(null, previousInvokeControl);
         }
         foreach (var p in processes.Where(p => !p.HasExited))
         {

@@ -16,7 +16,7 @@ public sealed class NordaLorTests : IDisposable
     private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nordalor-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly StringBuilder serverLog = new();
     private Process server;
-    private static readonly Control Ui = StartUiThread();
+    private static readonly Control Ui = UiThread.Control;
     private Form1 form;
 
     static NordaLorTests()
@@ -187,7 +187,7 @@ public sealed class NordaLorTests : IDisposable
     {
         Ui.Invoke(new Action(() =>
         {
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Ui); // another class may have run forms first
+            UiThread.OwnContinuations(); // another class may have run forms first
             form = new Form1();
             form.Show();
         }));
