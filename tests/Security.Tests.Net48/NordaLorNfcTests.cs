@@ -90,6 +90,9 @@ public class NordaLorNfcTests
         });
     }
 
+    private static readonly FieldInfo? MarshalField = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+    private static object? previousMarshal;
+
     private static Form RunForm(Func<Form> create)
     {
         Form? form = null;
@@ -100,7 +103,8 @@ public class NordaLorNfcTests
             var context = new WindowsFormsSynchronizationContext();
             var marshal = new Control();
             marshal.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, marshal);
+            previousMarshal = MarshalField?.GetValue(null);
+            MarshalField?.SetValue(null, marshal);
             SynchronizationContext.SetSynchronizationContext(context);
             form = create();
             form.Shown += (s, e) => shown.Set();
@@ -116,6 +120,7 @@ public class NordaLorNfcTests
     {
         form.Invoke(new Action(form.Close));
         Thread.Sleep(1000);
+        MarshalField?.SetValue(null, previousMarshal);
     }
 
     private static string Log(Form form) => Ui(form, () => Get<TextBox>(form, "txtOutput").Text);
