@@ -17,7 +17,6 @@ public sealed class NordaLorServiceTests : IDisposable
     private readonly string oldCwd = Environment.CurrentDirectory;
     private readonly List<Process> processes = new();
     private readonly StringBuilder output = new();
-    private static readonly Control Ui = UiThread.Control;
     private Form form;
 
     public NordaLorServiceTests() => Environment.CurrentDirectory = dir; // the programs' C:\... files land here
@@ -165,12 +164,7 @@ public sealed class NordaLorServiceTests : IDisposable
 
     private void StartForm(Func<Form> create)
     {
-        Ui.Invoke(new Action(() =>
-        {
-            UiThread.OwnContinuations();
-            form = create();
-            form.Show();
-        }));
+        form = UiThread.Open(create);
         if (form is Form1) WaitFor(() => Log.Contains("Form loaded successfully"), 60);
     }
 

@@ -16,7 +16,6 @@ public sealed class NordaLorTests : IDisposable
     private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nordalor-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly StringBuilder serverLog = new();
     private Process server;
-    private static readonly Control Ui = UiThread.Control;
     private Form1 form;
 
     static NordaLorTests()
@@ -185,31 +184,8 @@ public sealed class NordaLorTests : IDisposable
 
     private void Start()
     {
-        Ui.Invoke(new Action(() =>
-        {
-            UiThread.OwnContinuations(); // another class may have run forms first
-            form = new Form1();
-            form.Show();
-        }));
+        form = UiThread.Open(() => new Form1());
         WaitFor(() => Log.Contains("Form loaded successfully"), 60);
-    }
-
-    /// <summary>One UI thread for the whole run: Mono's WindowsFormsSynchronizationContext posts to the first one.</summary>
-    private static Control StartUiThread()
-    {
-        Control control = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            control = new Control();
-            control.CreateControl();
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return control;
     }
 
     private string CloseMessageBox()

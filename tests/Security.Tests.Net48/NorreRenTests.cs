@@ -45,6 +45,7 @@ public class NorreRenTests
         Directory.CreateDirectory(dir);
         var previous = Environment.CurrentDirectory;
         Environment.CurrentDirectory = dir; // C:\Dravonix\... are file names in the current directory
+        Security.Tests.Net48.UiThread.OwnContinuationsHere(); // the forms run on this thread
         try { test(dir); }
         finally { Environment.CurrentDirectory = previous; }
     }

@@ -3,29 +3,33 @@ using System.Windows.Forms;
 
 namespace Security.Tests.Net48;
 
-/// <summary>One WinForms UI thread for the whole run. Under Mono two message loops on one X display take each other's
-/// events (a TextBox scroll then waits forever), and every await continuation goes to one static control: this one.</summary>
+/// <summary>WinForms tests under Mono: one message loop at a time (two loops on one X display take each other's events
+/// and a TextBox scroll then waits forever), and every await continuation goes to one static control: the running test's.</summary>
 internal static class UiThread
 {
-    public static readonly Control Control = Start();
-
-    public static void OwnContinuations() =>
-        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Control);
-
-    private static Control Start()
+    /// <summary>Opens the form on a UI thread of its own, whose loop ends when the form closes.</summary>
+    public static T Open<T>(Func<T> create) where T : Form
     {
-        Control control = null;
-        var ready = new ManualResetEventSlim();
+        T form = null;
+        var shown = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            control = new Control();
-            control.CreateControl();
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
+            OwnContinuationsHere();
+            form = create();
+            form.Shown += (_, _) => shown.Set();
+            Application.Run(form);
+        });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        ready.Wait();
-        return control;
+        if (!shown.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("form not shown");
+        return form;
+    }
+
+    /// <summary>Await continuations of WinForms code go to the calling thread's message loop.</summary>
+    public static void OwnContinuationsHere()
+    {
+        var control = new Control();
+        control.CreateControl();
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, control);
     }
 }
