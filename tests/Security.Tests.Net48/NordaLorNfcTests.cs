@@ -90,37 +90,32 @@ public class NordaLorNfcTests
         });
     }
 
-    private static readonly FieldInfo? MarshalField = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-    private static object? previousMarshal;
+    private static Thread? uiThread;
 
     private static Form RunForm(Func<Form> create)
     {
         Form? form = null;
         var shown = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        uiThread = new Thread(() =>
         {
-            // Mono posts every await continuation to one static marshaling control: make it this thread's.
-            var context = new WindowsFormsSynchronizationContext();
-            var marshal = new Control();
-            marshal.CreateControl();
-            previousMarshal = MarshalField?.GetValue(null);
-            MarshalField?.SetValue(null, marshal);
-            SynchronizationContext.SetSynchronizationContext(context);
+            Security.Tests.Net48.UiThread.OwnContinuationsHere();
             form = create();
             form.Shown += (s, e) => shown.Set();
             Application.Run(form);
         }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        uiThread.SetApartmentState(ApartmentState.STA);
+        uiThread.Start();
         Assert.True(shown.Wait(30000), "form shown");
         return form!;
     }
 
+    /// <summary>Closes the window (and any message box left open) and waits for its UI thread's loop to end.</summary>
     private static void CloseForm(Form form)
     {
+        foreach (var box in Ui(form, () => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()))
+            Ui(form, () => box.DialogResult = DialogResult.Cancel);
         form.Invoke(new Action(form.Close));
-        Thread.Sleep(1000);
-        MarshalField?.SetValue(null, previousMarshal);
+        uiThread?.Join(30000);
     }
 
     private static string Log(Form form) => Ui(form, () => Get<TextBox>(form, "txtOutput").Text);
@@ -264,7 +259,12 @@ public class NordaLorNfcTests
         File.Delete(StorePath);
         using var pcscd = new Pcscd(withReader: true);
         var main = typeof(Form1).Assembly.GetType("NordaLor.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
-        new Thread(() => main.Invoke(null, new object[] { new[] { "--register-nfc" } })) { IsBackground = true }.Start();
+        uiThread = new Thread(() =>
+        {
+            Security.Tests.Net48.UiThread.OwnContinuationsHere();
+            main.Invoke(null, new object[] { new[] { "--register-nfc" } });
+        }) { IsBackground = true };
+        uiThread.Start();
         Form? form = null;
         Until(() => (form = Application.OpenForms.OfType<NfcRegistrationForm>().FirstOrDefault()) != null && form.IsHandleCreated, "registration window");
         try

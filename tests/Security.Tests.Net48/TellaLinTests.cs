@@ -147,6 +147,7 @@ public sealed class Dashboard : IDisposable
         var shown = new ManualResetEventSlim();
         _ui = new Thread(() =>
         {
+            Security.Tests.Net48.UiThread.OwnContinuationsHere();
             form = new MainForm();
             form.Shown += delegate { shown.Set(); };
             Application.Run(form);
@@ -176,7 +177,18 @@ public sealed class Dashboard : IDisposable
 
     public void Dispose()
     {
-        _form.Invoke(new Action(_form.Close));
-        _ui.Join(10000);
+        for (var i = 0; i < 60 && _ui.IsAlive; i++) // a prompt still open keeps the window open: answer it No
+        {
+            try
+            {
+                foreach (var open in Application.OpenForms.Cast<Form>().ToList())
+                    open.BeginInvoke(new Action(() => { if (open == _form) open.Close(); else open.DialogResult = DialogResult.No; }));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
+            _ui.Join(500);
+        }
     }
 }

@@ -154,6 +154,7 @@ public sealed class VhdClientTests : IDisposable
         {
             try
             {
+                Security.Tests.Net48.UiThread.OwnContinuationsHere();
                 main.Invoke(null, new object[] { args });
             }
             finally
