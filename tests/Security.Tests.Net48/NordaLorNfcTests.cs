@@ -216,18 +216,21 @@ public class NordaLorNfcTests
     {
         var authLog = WriteStore(otpAutoLogin: true);
         var requests = new System.Collections.Concurrent.BlockingCollection<string>();
-        new Thread(() =>
+        var stop = false;
+        var service = new Thread(() =>
         {
             while (true)
             {
                 using var pipe = new NamedPipeServerStream("NordaLorGuiPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
                 pipe.WaitForConnection();
+                if (stop) return;
                 var line = new StreamReader(pipe).ReadLine() ?? "";
                 requests.Add(line);
                 new StreamWriter(pipe) { AutoFlush = true }.WriteLine(line.Contains("GetAuthState")
                     ? "{\"Status\":\"pending\",\"CompletionToken\":\"tok-42\"}" : "{\"Status\":\"ok\"}");
             }
-        }) { IsBackground = true }.Start();
+        }) { IsBackground = true };
+        service.Start();
 
         var sirius = StartSiriusQ();
         using var pcscd = new Pcscd(withReader: true);
@@ -250,6 +253,9 @@ public class NordaLorNfcTests
             CloseForm(form);
             sirius.Kill();
             File.Delete(StorePath);
+            stop = true; // the pipe is BravaTro's: later tests must find it free
+            using (var wake = new NamedPipeClientStream(".", "NordaLorGuiPipe")) wake.Connect(5000);
+            service.Join(5000);
         }
     }
 
