@@ -7,6 +7,8 @@ namespace Security.Tests.Net48;
 /// and a TextBox scroll then waits forever), and every await continuation goes to one static control: the running test's.</summary>
 internal static class UiThread
 {
+    private static Thread last; // the UI thread of the last form Open opened
+
     /// <summary>Opens the form on a UI thread of its own, whose loop ends when the form closes.</summary>
     public static T Open<T>(Func<T> create) where T : Form
     {
@@ -22,12 +24,14 @@ internal static class UiThread
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         if (!shown.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("form not shown");
+        last = thread;
         return form;
     }
 
     /// <summary>Await continuations of WinForms code go to the calling thread's message loop.</summary>
     public static void OwnContinuationsHere()
     {
+        if (last != Thread.CurrentThread) last?.Join(30000); // its loop ends first: one loop at a time
         var control = new Control();
         control.CreateControl();
         typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, control);

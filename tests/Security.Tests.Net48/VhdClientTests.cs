@@ -150,6 +150,7 @@ public sealed class VhdClientTests : IDisposable
     {
         var main = Type.GetType("DravonixVhd.Client.Program, DravonixVhd.Client", true)!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
         using var exited = new ManualResetEventSlim();
+        var earlier = Application.OpenForms.Cast<Form>().ToList(); // windows left by other tests' ended loops are not this run's
         UiQueue.Add(() =>
         {
             try
@@ -162,25 +163,25 @@ public sealed class VhdClientTests : IDisposable
                 exited.Set();
             }
         });
-        var form = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.TopLevel));
+        var form = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.TopLevel && !earlier.Contains(f)));
         try
         {
             drive(form);
         }
         catch
         {
-            CloseAll();
+            CloseAll(earlier);
             exited.Wait(30000);
             throw;
         }
 
-        CloseAll();
+        CloseAll(earlier);
         Assert.True(exited.Wait(30000), "Program.Main did not return");
     }
 
-    static void CloseAll()
+    static void CloseAll(List<Form> earlier)
     {
-        foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel).Reverse().ToList())
+        foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel && !earlier.Contains(f)).Reverse().ToList())
             open.Invoke(new Action(() =>
             {
                 if (open.Modal)
