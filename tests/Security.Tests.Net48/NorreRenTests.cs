@@ -20,10 +20,11 @@ public class NorreRenTests
     private static string Click(MainForm form, string button)
     {
         string? message = null;
+        var earlier = Application.OpenForms.Cast<Form>().ToList(); // windows other tests' ended loops left behind
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !earlier.Contains(f));
             if (box == null) return;
             message = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string ?? box.Text;
             box.Close();
