@@ -170,13 +170,22 @@ public sealed class VhdClientTests : IDisposable
         }
         catch
         {
-            CloseAll(earlier);
-            exited.Wait(30000);
+            Shut(earlier, exited);
             throw;
         }
 
-        CloseAll(earlier);
-        Assert.True(exited.Wait(30000), "Program.Main did not return");
+        Assert.True(Shut(earlier, exited), "Program.Main did not return");
+    }
+
+    /// <summary>Closes the run's windows until Program.Main returns: Mono may pass over a close while a modal box is still shutting down.</summary>
+    static bool Shut(List<Form> earlier, ManualResetEventSlim exited)
+    {
+        for (var i = 0; i < 30; i++)
+        {
+            try { CloseAll(earlier); } catch (InvalidOperationException) { }
+            if (exited.Wait(1000)) return true;
+        }
+        return false;
     }
 
     static void CloseAll(List<Form> earlier)
