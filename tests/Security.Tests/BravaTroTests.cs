@@ -45,16 +45,17 @@ public class BravaTroTests
             for (var i = 0; i < 60 && !await ServiceIpcClient.PingServiceAsync(); i++) await Task.Delay(500);
         }
 
-        public void Phone(params string[] args)
+        public string Phone(params string[] args)
         {
             var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
             psi.ArgumentList.Add(Path.Combine(RepoRoot, "stubs", "cassiopeia.py"));
             psi.ArgumentList.Add("phone");
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var phone = Process.Start(psi)!;
-            phone.StandardOutput.ReadToEnd();
+            var output = phone.StandardOutput.ReadToEnd();
             phone.WaitForExit();
             Thread.Sleep(300);
+            return output;
         }
 
         public void Dispose()
@@ -89,7 +90,7 @@ public class BravaTroTests
     }
 
     [Fact]
-    public async Task Phone_OtpSpake2AndMvpResponse_OpenALoginThatOtpVerifiedCompletes_WrongKeyAndLateAnswerRefused()
+    public async Task Phone_OtpSpake2AndMvpResponse_OpenALoginThatOtpVerifiedCompletes_WrongKeyAndReplacedNonceRefused_CurrentChallengeAcceptedLater()
     {
         using var run = new BravaTroRun();
         await run.StartAsync("""{"security":{"require_2fa":true,"token_expiry_sec":4,"mvp_auth_timeout_sec":600}}""", "{}");
@@ -113,9 +114,13 @@ public class BravaTroTests
         Assert.Equal("idle", (await ServiceIpcClient.GetAuthStateAsync()).Status);
         Assert.Contains("HMAC mismatch", run.Log);
 
-        run.Phone("--key", key, "--did", "phone-3", "--delay", "5");
+        // answers the first nonce it got after a fresh challenge replaced it (token_expiry_sec passed)
+        var replaced = run.Phone("--key", key, "--did", "phone-3", "--delay", "6");
+        Assert.True(replaced.Split("received {\"type\":\"challenge\"").Length > 2, replaced);
         Assert.Equal("idle", (await ServiceIpcClient.GetAuthStateAsync()).Status);
-        Assert.Contains("challenge expired", run.Log);
+
+        run.Phone("--key", key, "--did", "phone-4"); // more than token_expiry_sec after the session began
+        Assert.Equal("phone-4", (await ServiceIpcClient.GetAuthStateAsync()).Username);
     }
 
     [Fact]

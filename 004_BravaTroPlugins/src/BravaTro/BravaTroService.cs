@@ -38,9 +38,11 @@ public class BravaTroService(WifiDirectServiceManager wifiDirect, ILogger<BravaT
         logger.LogInformation("BravaTro starting. Active plugin: {Active}; enabled: {Plugins}",
             _settings.ActivePlugin, string.Join(", ", _settings.Plugins.Where(p => p.Value).Select(p => p.Key)));
 
+        // A session's challenge lives token_expiry_sec at most: then the loop below puts a fresh one in place and pushes it.
+        var mvpSessionSec = Math.Min(_settings.Security.MvpAuthTimeoutSec, _settings.Security.TokenExpirySec);
         if (_settings.IsPluginEnabled("MVP_HMAC"))
         {
-            wifiDirect.MvpHandler = new MvpHmacAuthHandler(MvpKeyPath, _settings.Security.MvpAuthTimeoutSec);
+            wifiDirect.MvpHandler = new MvpHmacAuthHandler(MvpKeyPath, mvpSessionSec);
         }
         wifiDirect.MvpTokenExpirySec = _settings.Security.TokenExpirySec;
         wifiDirect.OnMvpAuthenticationSucceeded += OnMvpAuthenticated;
@@ -57,7 +59,7 @@ public class BravaTroService(WifiDirectServiceManager wifiDirect, ILogger<BravaT
                 if (mvp != null && !mvp.SessionActive)
                 {
                     mvp.BeginSession();
-                    logger.LogInformation("MVP session started ({Timeout}s).", _settings.Security.MvpAuthTimeoutSec);
+                    logger.LogInformation("MVP session started ({Timeout}s).", mvpSessionSec);
                     await wifiDirect.NotifyMvpSessionStartedAsync(stoppingToken);
                 }
                 await Task.Delay(1000, stoppingToken);
