@@ -124,23 +124,30 @@ public sealed class NordaLorTests : IDisposable
     [Fact]
     public void RegUnreg_WindowsUpdate_ActivateAp()
     {
-        string fakeService = Path.Combine(Application.StartupPath, "BravaTro.exe");
-        File.WriteAllText(fakeService, "#!/bin/sh\nexec sleep 120\n"); // the service binary Reg looks for beside the program
-        Process.Start("chmod", $"+x \"{fakeService}\"").WaitForExit();
+        // Reg looks beside the program: NordaLor.exe itself, clicked with xdotool, finds the build's BravaTro.exe there
+        var nordaLor = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "NordaLor.exe")}\"") { UseShellExecute = false, WorkingDirectory = dir });
+        string nordaLorLog = Path.Combine(dir, @"C:\Dravonix\Logs\NordaLorLog.txt"), bravaTroLog = Path.Combine(dir, @"C:\Dravonix\Logs\BravaTro.log");
         try
         {
-            Start();
-            Click("buttonRegisterService");
-            Assert.Equal("Success", CloseMessageBox());
+            WaitFor(() => File.Exists(nordaLorLog) && File.ReadAllText(nordaLorLog).Contains("Form loaded successfully"), 60);
+            string window = Run("xdotool", "search --onlyvisible --name ^NordaLor$").Trim();
+            Run("xdotool", $"mousemove --window {window} 247 413 click 1"); // Reg
+            CloseSuccessBox();
             Assert.Contains("STATE              : 4  RUNNING", Run("sc.exe", "query BravaTro"));
-            Click("buttonUnregisterService");
-            Assert.Equal("Success", CloseMessageBox());
+            WaitFor(() => File.Exists(bravaTroLog) && File.ReadAllText(bravaTroLog).Contains("BravaTro starting."), 30);
+            Run("xdotool", $"mousemove --window {window} 342 413 click 1"); // Unreg
+            CloseSuccessBox();
             Assert.Contains("does not exist", Run("sc.exe", "query BravaTro"));
+            WaitFor(() => File.ReadAllText(bravaTroLog).Contains("WiFi Direct listener stopped."));
         }
         finally
         {
-            File.Delete(fakeService);
+            Run("sc.exe", "stop BravaTro");
+            nordaLor.Kill();
+            nordaLor.WaitForExit();
         }
+
+        Start();
 
         const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
         On(() => Field<RadioButton>("radioButtonUpdateOff").Checked = true);
@@ -189,13 +196,11 @@ public sealed class NordaLorTests : IDisposable
         WaitFor(() => Log.Contains("Form loaded successfully"), 60);
     }
 
-    private string CloseMessageBox()
+    private static void CloseSuccessBox()
     {
-        Form box = null;
-        WaitFor(() => (box = On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null, 30);
-        string caption = On(() => box.Text);
-        Do(box.Close);
-        return caption;
+        string box = "";
+        WaitFor(() => (box = Run("xdotool", "search --name ^Success$").Trim()) != "", 30);
+        Run("xdotool", $"key --window {box} Return");
     }
 
     private static string Run(string file, string args)
