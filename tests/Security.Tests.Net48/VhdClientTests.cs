@@ -188,16 +188,18 @@ public sealed class VhdClientTests : IDisposable
         return false;
     }
 
+    /// <summary>Closes the run's message boxes; its other windows once no box is up and the click that showed one has returned
+    /// (as a user closes them: a window closed inside a box's modal loop does not end Program.Main's loop).</summary>
     static void CloseAll(List<Form> earlier)
     {
-        foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.TopLevel && !earlier.Contains(f)).Reverse().ToList())
-            open.Invoke(new Action(() =>
-            {
-                if (open.Modal)
-                    open.DialogResult = DialogResult.Cancel;
-                else
-                    open.Close();
-            }));
+        var open = Application.OpenForms.Cast<Form>().Where(f => f.TopLevel && !earlier.Contains(f)).Reverse().ToList();
+        var boxes = open.Where(f => f.Modal).ToList();
+        foreach (var box in boxes)
+            box.Invoke(new Action(() => box.DialogResult = DialogResult.Cancel));
+        if (boxes.Count > 0 || _lastClick?.IsCompleted == false)
+            return;
+        foreach (var window in open)
+            window.Invoke(new Action(window.Close));
     }
 
     static T Get<T>(object owner, string field) => (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
@@ -206,7 +208,15 @@ public sealed class VhdClientTests : IDisposable
 
     static void SetText(Form f, string control, string text) => f.Invoke(new Action(() => Get<Control>(f, control).Text = text));
 
-    static void Click(Form f, string button) => f.BeginInvoke(new Action(() => Get<Button>(f, button).PerformClick()));
+    static IAsyncResult? _lastClick; // the last click's handler: in its message box's modal loop until that loop ends
+
+    /// <summary>Clicks once the click before has returned: Mono runs an Invoke inside the modal loop of a box just closed,
+    /// so a click sent earlier would run nested in it, and that loop would outlive its box.</summary>
+    static void Click(Form f, string button)
+    {
+        _lastClick?.AsyncWaitHandle.WaitOne(30000);
+        _lastClick = f.BeginInvoke(new Action(() => Get<Button>(f, button).PerformClick()));
+    }
 
     static string WaitText(Form f, string control, string contains, int seconds = 30) =>
         Until(() => Text(f, control) is var t && t.Contains(contains) ? t : null, seconds, () => Text(f, control));
