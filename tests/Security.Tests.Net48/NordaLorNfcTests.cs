@@ -241,10 +241,9 @@ public class NordaLorNfcTests
             Until(() => Log(form).Contains("Started NFC card detection"), "card detection");
             var otp = GenerateAndTapServerOtp(form);
 
-            Assert.True(requests.TryTake(out var first, 10000) && first.Contains("\"Command\":\"GetAuthState\""));
-            Assert.True(requests.TryTake(out var second, 10000));
-            Assert.Contains("\"Command\":\"OtpVerified\"", second);
-            Assert.Contains("\"CompletionToken\":\"tok-42\"", second);
+            string verified = ""; // among the 2FA polling's GetAuthState requests: the token GetAuthState gave goes back with OtpVerified
+            Until(() => requests.TryTake(out verified, 1000) && verified.Contains("\"Command\":\"OtpVerified\""), "OtpVerified request");
+            Assert.Contains("\"CompletionToken\":\"tok-42\"", verified);
             Assert.Contains($"| NFC: {otp} | User: CORP\\alice | Success: True | Hash matched - Windows login triggered", File.ReadAllText(authLog));
             Assert.Contains("Windows login triggered for: CORP\\alice", Log(form));
         }
