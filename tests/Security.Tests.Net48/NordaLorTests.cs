@@ -54,8 +54,8 @@ public sealed class NordaLorTests : IDisposable
 
         On(() => Field<TextBox>("textBoxEncKey").Text = "1234567890");
         Click("buttonGenerate");
-        WaitFor(() => Log.Contains("OTP decryption failed"));
-        Assert.Contains("PublicKey decryption failed", Log);
+        // a wrong key's AES-CBC output still has valid padding now and then: then the OTP is garbage, not 10 digits
+        WaitFor(() => Log.Contains("OTP decryption failed") || Log.Contains("Invalid OTP format"));
         Assert.Equal(otp, Text("textBoxOTP"));
     }
 
@@ -125,18 +125,19 @@ public sealed class NordaLorTests : IDisposable
     public void RegUnreg_WindowsUpdate_ActivateAp()
     {
         // Reg looks beside the program: NordaLor.exe itself, clicked with xdotool, finds the build's BravaTro.exe there
+        string[] windowsBefore = Windows("NordaLor"), boxes = Windows("Success"); // windows earlier tests left are not this one's
         var nordaLor = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "NordaLor.exe")}\"") { UseShellExecute = false, WorkingDirectory = dir });
         string nordaLorLog = Path.Combine(dir, @"C:\Dravonix\Logs\NordaLorLog.txt"), bravaTroLog = Path.Combine(dir, @"C:\Dravonix\Logs\BravaTro.log");
         try
         {
             WaitFor(() => File.Exists(nordaLorLog) && File.ReadAllText(nordaLorLog).Contains("Form loaded successfully"), 60);
-            string window = Run("xdotool", "search --onlyvisible --name ^NordaLor$").Trim();
+            string window = NewWindow("NordaLor", windowsBefore);
             Run("xdotool", $"mousemove --window {window} 247 413 click 1"); // Reg
-            CloseSuccessBox();
+            boxes = CloseSuccessBox(boxes);
             Assert.Contains("STATE              : 4  RUNNING", Run("sc.exe", "query BravaTro"));
             WaitFor(() => File.Exists(bravaTroLog) && File.ReadAllText(bravaTroLog).Contains("BravaTro starting."), 30);
             Run("xdotool", $"mousemove --window {window} 342 413 click 1"); // Unreg
-            CloseSuccessBox();
+            CloseSuccessBox(boxes);
             Assert.Contains("does not exist", Run("sc.exe", "query BravaTro"));
             WaitFor(() => File.ReadAllText(bravaTroLog).Contains("WiFi Direct listener stopped."));
         }
@@ -196,11 +197,21 @@ public sealed class NordaLorTests : IDisposable
         WaitFor(() => Log.Contains("Form loaded successfully"), 60);
     }
 
-    private static void CloseSuccessBox()
+    /// <summary>Presses Return in the new "Success" box; returns the boxes seen so far.</summary>
+    private static string[] CloseSuccessBox(string[] before)
     {
-        string box = "";
-        WaitFor(() => (box = Run("xdotool", "search --name ^Success$").Trim()) != "", 30);
+        string box = NewWindow("Success", before);
         Run("xdotool", $"key --window {box} Return");
+        return before.Append(box).ToArray();
+    }
+
+    private static string[] Windows(string name) => Run("xdotool", $"search --onlyvisible --name ^{name}$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+    private static string NewWindow(string name, string[] before)
+    {
+        string window = null;
+        WaitFor(() => (window = Windows(name).Except(before).FirstOrDefault()) != null, 30);
+        return window;
     }
 
     private static string Run(string file, string args)
