@@ -110,13 +110,7 @@ public class NordaLorNfcTests
     }
 
     /// <summary>Closes the window (and any message box left open) and waits for its UI thread's loop to end.</summary>
-    private static void CloseForm(Form form)
-    {
-        foreach (var box in Ui(form, () => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()))
-            Ui(form, () => box.DialogResult = DialogResult.Cancel);
-        form.Invoke(new Action(form.Close));
-        uiThread?.Join(30000);
-    }
+    private static void CloseForm(Form form) => Security.Tests.Net48.UiThread.Close(form, uiThread);
 
     private static string Log(Form form) => Ui(form, () => Get<TextBox>(form, "txtOutput").Text);
 

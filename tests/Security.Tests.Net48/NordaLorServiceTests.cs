@@ -196,9 +196,7 @@ public sealed class NordaLorServiceTests : IDisposable
     public void Dispose()
     {
         if (form != null)
-        {
-            try { form.Invoke(new Action(form.Close)); } catch (Exception) { }
-        }
+            UiThread.Close(form);
         foreach (var p in processes.Where(p => !p.HasExited))
         {
             p.Kill();

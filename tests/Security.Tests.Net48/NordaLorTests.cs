@@ -255,7 +255,7 @@ public sealed class NordaLorTests : IDisposable
             if (form != null)
             {
                 Do(Field<System.Windows.Forms.Timer>("authTimer").Stop); // not among the form's components, it would tick on
-                Do(form.Close);
+                UiThread.Close(form);
             }
         }
         finally

@@ -28,6 +28,27 @@ internal static class UiThread
         return form;
     }
 
+    /// <summary>Closes the form as a user does, its message boxes first (Mono passes over a close while a box is up), until the
+    /// loop of <paramref name="thread"/> (default: the last form Open opened) has ended.</summary>
+    public static void Close(Form form, Thread thread = null)
+    {
+        thread ??= last;
+        for (var i = 0; i < 60 && thread.IsAlive; i++)
+        {
+            try
+            {
+                var boxes = Application.OpenForms.Cast<Form>().Where(f => f != form && f.Modal && f.IsHandleCreated).ToList();
+                foreach (var open in boxes.Count > 0 ? boxes : new List<Form> { form })
+                    open.BeginInvoke(new Action(() => { if (open == form) open.Close(); else open.DialogResult = DialogResult.Cancel; }));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
+            thread.Join(500);
+        }
+    }
+
     /// <summary>Await continuations of WinForms code go to the calling thread's message loop.</summary>
     public static void OwnContinuationsHere()
     {
