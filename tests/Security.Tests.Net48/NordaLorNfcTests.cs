@@ -178,9 +178,10 @@ public class NordaLorNfcTests
         var authLog = WriteStore(otpAutoLogin: false);
         var sirius = StartSiriusQ();
         using var pcscd = new Pcscd(withReader: true);
-        var form = RunForm(() => new Form1());
+        Form? form = null;
         try
         {
+            form = RunForm(() => new Form1()); // inside: a window that never shows still stops the servers
             Until(() => Log(form).Contains("Auto-connection to server successful"), "auto-connect");
             Until(() => Log(form).Contains("Started NFC card detection"), "card detection");
 
@@ -199,7 +200,7 @@ public class NordaLorNfcTests
         }
         finally
         {
-            CloseForm(form);
+            if (form != null) CloseForm(form);
             sirius.Kill();
             File.Delete(StorePath);
         }
@@ -228,9 +229,10 @@ public class NordaLorNfcTests
 
         var sirius = StartSiriusQ();
         using var pcscd = new Pcscd(withReader: true);
-        var form = RunForm(() => new Form1());
+        Form? form = null;
         try
         {
+            form = RunForm(() => new Form1()); // inside: a window that never shows still stops the servers
             Until(() => Log(form).Contains("Auto-connection to server successful"), "auto-connect");
             Until(() => Log(form).Contains("Started NFC card detection"), "card detection");
             var otp = GenerateAndTapServerOtp(form);
@@ -243,7 +245,7 @@ public class NordaLorNfcTests
         }
         finally
         {
-            CloseForm(form);
+            if (form != null) CloseForm(form);
             sirius.Kill();
             File.Delete(StorePath);
             stop = true; // the pipe is BravaTro's: later tests must find it free
