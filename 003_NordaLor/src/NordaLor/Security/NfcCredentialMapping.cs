@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -22,6 +24,7 @@ namespace NordaLor
         public string Domain { get; set; } = ".";
 
         [JsonPropertyName("password")]
+        [JsonConverter(typeof(ProtectedPasswordConverter))]
         public string? Password { get; set; }
 
         [JsonPropertyName("description")]
@@ -67,6 +70,7 @@ namespace NordaLor
         /// Registered password for auto-login
         /// </summary>
         [JsonPropertyName("otpAutoLoginPassword")]
+        [JsonConverter(typeof(ProtectedPasswordConverter))]
         public string OtpAutoLoginPassword { get; set; } = "";
     }
 
@@ -87,6 +91,8 @@ namespace NordaLor
         [JsonPropertyName("settings")]
         public NfcSettings Settings { get; set; } = new();
 
+        private bool loadFailed; // an unreadable file is not overwritten by the empty store Load gave in its place
+
         public static NfcCredentialStore Load(string configPath = null)
         {
             var path = configPath ?? DefaultConfigPath;
@@ -101,6 +107,7 @@ namespace NordaLor
             catch (Exception ex)
             {
                 Console.WriteLine($"Failed to load NFC credential store: {ex.Message}");
+                return new NfcCredentialStore { loadFailed = true };
             }
 
             return new NfcCredentialStore();
@@ -111,6 +118,9 @@ namespace NordaLor
             var path = configPath ?? DefaultConfigPath;
             try
             {
+                if (loadFailed)
+                    throw new InvalidOperationException($"{path} could not be read, so it is not overwritten");
+
                 var directory = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
@@ -185,5 +195,29 @@ namespace NordaLor
                 // Ignore logging errors
             }
         }
+    }
+
+    /// <summary>
+    /// Keeps a password in the mapping file as a DPAPI (current user) blob in Base64; a plain one written before is read as it is.
+    /// </summary>
+    internal sealed class ProtectedPasswordConverter : JsonConverter<string?>
+    {
+        public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            var value = reader.GetString();
+            try
+            {
+                return string.IsNullOrEmpty(value) ? value
+                    : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException)
+            {
+                return value;
+            }
+        }
+
+        public override void Write(Utf8JsonWriter writer, string? value, JsonSerializerOptions options) =>
+            writer.WriteStringValue(string.IsNullOrEmpty(value) ? value
+                : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser)));
     }
 }
