@@ -138,12 +138,13 @@ namespace NordaLor
         #region Connection Status
         private void UpdateConnectionStatus()
         {
-            lock (closeLock)
+            lock (closeLock) // only the check, as in BtnInitializeNfc_Click: the updates below wait on the UI thread
             {
                 if (isFormClosing || IsDisposed)
                 {
                     return;
                 }
+            }
 
                 try
                 {
@@ -172,7 +173,6 @@ namespace NordaLor
                 {
                     Logger.Log($"UpdateConnectionStatus error: {ex.Message} | StackTrace: {ex.StackTrace}", txtOutput);
                 }
-            }
         }
 
         private void UpdatePresenceMonitorStatus()
@@ -302,12 +302,13 @@ namespace NordaLor
         {
             await Task.Run(() =>
             {
-                lock (closeLock)
+                lock (closeLock) // only the check: the body below waits on the UI thread, which takes this lock when the form closes
                 {
                     if (isFormClosing || IsDisposed)
                     {
                         return;
                     }
+                }
 
                     try
                     {
@@ -371,7 +372,6 @@ namespace NordaLor
                             buttonInitializeNfc.Text = "Initialize NFC Reader";
                         });
                     }
-                }
             });
         }
         #endregion
@@ -659,8 +659,9 @@ namespace NordaLor
                 // 4. 해시 일치 확인 완료
                 Logger.Log("✓ Hash matched! NFC authentication successful.", txtOutput);
 
-                // 5. NFC 자동입력 설정을 통한 Windows 로그인 트리거
-                if (nfcCredentialStore != null && nfcCredentialStore.Settings.OtpAutoLogin)
+                // 5. NFC 자동입력 설정을 통한 Windows 로그인 트리거 (새 서버 PublicKey이거나 활성 인증 창 안에서만)
+                if (nfcCredentialStore != null && nfcCredentialStore.Settings.OtpAutoLogin
+                    && (serverKey != lastWindowServerKey || IsAuthWindowActive()))
                 {
                     string user = nfcCredentialStore.Settings.OtpAutoLoginUser;
                     string domain = nfcCredentialStore.Settings.OtpAutoLoginDomain;
