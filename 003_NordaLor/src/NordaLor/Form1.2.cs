@@ -204,6 +204,7 @@ namespace NordaLor
 
         private async Task ConnectToServerAsync()
         {
+            string serverIp = textBoxIP.Text, portText = textBoxPort.Text, userId = textBoxUserId.Text; // read on the UI thread
             await Task.Run(async () =>
             {
                 lock (closeLock)
@@ -225,28 +226,28 @@ namespace NordaLor
                 {
                     try
                     {
-                        if (!int.TryParse(textBoxPort.Text, out port) || port < 1 || port > 65535)
+                        if (!int.TryParse(portText, out port) || port < 1 || port > 65535)
                         {
                             Logger.Log("Invalid port number", txtOutput);
                             break;
                         }
 
-                        Logger.Log($"Attempting to connect to {textBoxIP.Text}:{port} (Attempt {attempt})", txtOutput);
+                        Logger.Log($"Attempting to connect to {serverIp}:{port} (Attempt {attempt})", txtOutput);
                         tcpClient = new TcpClient();
                         tcpClient.ReceiveTimeout = 30000; // 30 seconds
                         tcpClient.SendTimeout = 30000; // 30 seconds
-                        await tcpClient.ConnectAsync(textBoxIP.Text, port);
+                        await tcpClient.ConnectAsync(serverIp, port);
                         tcpStream = tcpClient.GetStream();
                         isTcpConnected = true;
                         UpdateConnectionStatus();
 
-                        Logger.Log($"Connected to server at {textBoxIP.Text}:{port}", txtOutput);
+                        Logger.Log($"Connected to server at {serverIp}:{port}", txtOutput);
 
                         // Send an immediate heartbeat to register the session
                         try
                         {
                             await SendHeartbeatAsync();
-                            Logger.Log($"Sent initial heartbeat to register session (UserId={textBoxUserId.Text})", txtOutput);
+                            Logger.Log($"Sent initial heartbeat to register session (UserId={userId})", txtOutput);
                         }
                         catch (Exception heartbeatEx)
                         {
@@ -286,7 +287,7 @@ namespace NordaLor
                                             }
                                             await Task.Delay(TimeSpan.FromSeconds(10), cancellationTokenSource.Token);
                                             await SendHeartbeatAsync();
-                                            Logger.Log($"Heartbeat sent (UserId={textBoxUserId.Text})", txtOutput);
+                                            Logger.Log($"Heartbeat sent (UserId={userId})", txtOutput);
                                         }
                                     }
                                     catch (OperationCanceledException)
@@ -306,7 +307,8 @@ namespace NordaLor
                     }
                     catch (SocketException socketEx)
                     {
-                        Logger.Log($"Socket error connecting to {textBoxIP.Text}:{port}: {socketEx.Message} (ErrorCode: {socketEx.SocketErrorCode})", txtOutput);
+                        Logger.Log($"Socket error connecting to {serverIp}:{port}: {socketEx.Message} (ErrorCode: {socketEx.SocketErrorCode})", txtOutput);
+                        tcpClient?.Close(); // the failed attempt's client: DisconnectFromServer only closes a connected one
                         if (attempt == maxRetries)
                         {
                             DisconnectFromServer();
@@ -315,7 +317,8 @@ namespace NordaLor
                     }
                     catch (Exception ex)
                     {
-                        Logger.Log($"Connection error to {textBoxIP.Text}:{port}: {ex.Message}", txtOutput);
+                        Logger.Log($"Connection error to {serverIp}:{port}: {ex.Message}", txtOutput);
+                        tcpClient?.Close(); // the failed attempt's client: DisconnectFromServer only closes a connected one
                         if (attempt == maxRetries)
                         {
                             DisconnectFromServer();
@@ -342,10 +345,12 @@ namespace NordaLor
             {
                 string localIp = GetLocalIpAddress() ?? "0.0.0.0";
                 string publicIp = (await GetPublicIpAddress()) ?? "0.0.0.0";
+                string userId = "";
+                textBoxUserId.InvokeIfRequired(() => userId = textBoxUserId.Text); // heartbeats run off the UI thread
                 var hb = new ClientRequest
                 {
                     Command = "Heartbeat",
-                    UserId = string.IsNullOrWhiteSpace(textBoxUserId.Text) ? "default" : textBoxUserId.Text,
+                    UserId = string.IsNullOrWhiteSpace(userId) ? "default" : userId,
                     ClientType = "DravonixApp",
                     LocalIp = localIp,
                     Port = clientPort,
@@ -543,6 +548,7 @@ namespace NordaLor
 
         private async void VerifyOTP(object sender, EventArgs e)
         {
+            string userId = textBoxUserId.Text, otpText = textBoxOTP?.Text; // read on the UI thread
             await Task.Run(async () =>
             {
                 lock (closeLock)
@@ -552,7 +558,7 @@ namespace NordaLor
                         return;
                     }
 
-                    if (string.IsNullOrEmpty(textBoxUserId.Text) || string.IsNullOrEmpty(textBoxOTP?.Text))
+                    if (string.IsNullOrEmpty(userId) || string.IsNullOrEmpty(otpText))
                     {
                         Logger.Log("Please enter both User ID and OTP", txtOutput);
                         return;
@@ -590,7 +596,7 @@ namespace NordaLor
                     }
 
                     // Require the user to verify the most recently issued OTP.
-                    if (!string.IsNullOrEmpty(lastOtpValue) && textBoxOTP.Text != lastOtpValue)
+                    if (!string.IsNullOrEmpty(lastOtpValue) && otpText != lastOtpValue)
                     {
                         Logger.Log("Verification blocked: OTP does not match the latest server OTP.", txtOutput);
                         UpdateAuthStatus(false);
@@ -608,10 +614,10 @@ namespace NordaLor
                     var request = new ClientRequest
                     {
                         Command = "Verify",
-                        UserId = textBoxUserId.Text,
+                        UserId = userId,
                         ClientType = "DravonixApp",
-                        Otp = textBoxOTP.Text,
-                        Hash = Compute1024BitHashBinary(textBoxOTP.Text)
+                        Otp = otpText,
+                        Hash = Compute1024BitHashBinary(otpText)
                     };
                     string requestJson = JsonSerializer.Serialize(request);
                     byte[] requestBytes = Encoding.UTF8.GetBytes(requestJson + "\n");
