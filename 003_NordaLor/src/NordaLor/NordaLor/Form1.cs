@@ -564,7 +564,7 @@ namespace NordaLor
                     if (!string.IsNullOrWhiteSpace(line))
                     {
                         Logger.Log($"Credential Provider request: {line}", txtOutput);
-                        string response = await ProcessCredentialProviderRequestAsync(line);
+                        string response = await (Task<string>)Invoke(new Func<Task<string>>(() => ProcessCredentialProviderRequestAsync(line))); // on the UI thread: it reads and starts its controls
                         await writer.WriteLineAsync(response);
                     }
                 }
@@ -645,9 +645,10 @@ namespace NordaLor
                                 var eventSecurity = new EventWaitHandleSecurity();
                                 var eveningsAce = new EventWaitHandleAccessRule(
                                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                    EventWaitHandleRights.FullControl,
+                                    EventWaitHandleRights.Synchronize,
                                     AccessControlType.Allow);
                                 eventSecurity.AddAccessRule(eveningsAce);
+                                eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                 eventHandle.SetAccessControl(eventSecurity);
                                 Logger.Log($"Signal2FA: Event created new with security (created={eventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
                             }
@@ -783,9 +784,10 @@ namespace NordaLor
                                                 var eventSecurity = new EventWaitHandleSecurity();
                                                 var eveningsAce = new EventWaitHandleAccessRule(
                                                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                                    EventWaitHandleRights.FullControl,
+                                                    EventWaitHandleRights.Synchronize,
                                                     AccessControlType.Allow);
                                                 eventSecurity.AddAccessRule(eveningsAce);
+                                                eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                                 preEventHandle.SetAccessControl(eventSecurity);
                                                 Logger.Log($"Pre-created event with security (created={preEventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
                                             }
