@@ -416,6 +416,7 @@ namespace NordaLor
 
             gridArea.Controls.Add(gridPanel);
             leftPanel.Controls.Add(gridArea, 0, 0);  // Grid in row 0
+            leftPanel.Controls.Add(buttonPanel, 0, 1);  // Controls (the designer's button panel) in row 1
 
             return leftPanel;
         }

@@ -12,6 +12,7 @@ namespace NordaLor
     {
         private NfcManager _nfcManager;
         private NfcCredentialStore _credentialStore;
+        private System.Windows.Forms.Timer _scanTimer;
 
         // UI Controls
         private TextBox _txtNfcUid;
@@ -235,7 +236,8 @@ namespace NordaLor
                 Log("Scanning for NFC tag. Please place your tag on the reader.");
 
                 // Set a timeout to stop scanning after 30 seconds
-                var timer = new System.Windows.Forms.Timer { Interval = 30000 };
+                _scanTimer?.Dispose(); // a scan started again: the earlier scan's timeout must not end it
+                var timer = _scanTimer = new System.Windows.Forms.Timer { Interval = 30000 };
                 timer.Tick += (s, args) =>
                 {
                     _nfcManager?.StopCardDetection();
@@ -280,7 +282,7 @@ namespace NordaLor
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(_txtNfcUid.Text))
+                if (string.IsNullOrWhiteSpace(_txtNfcUid.Text) || _txtNfcUid.Text == "Waiting for NFC tag...")
                 {
                     MessageBox.Show("Please scan an NFC tag first.", "Validation Error", 
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -108,6 +108,7 @@ public class NfcManager : IDisposable
                 return;
             }
 
+            monitor?.Dispose(); // a detection started again replaces the previous monitor
             monitor = new SCardMonitor(ContextFactory.Instance, SCardScope.User);
             monitor.CardInserted += CardInserted;
             monitor.CardRemoved += HandleCardRemoved;

@@ -34,6 +34,7 @@ namespace NordaLor
                     Log($"Loaded {_credentialStore.Mappings.Count} NFC credential mappings");
 
                     // Initialize NFC manager with existing implementation
+                    _nfcManager?.Dispose(); // initialized again after Stop: the previous reader goes
                     _nfcManager = new NfcManager();
                     _nfcManager.OnOutput += OnNfcOutput;
                     _nfcManager.OnKeyReceived += OnNfcKeyReceived;
