@@ -173,6 +173,23 @@ public class NordaLorNfcTests
     }
 
     [Fact]
+    public void NfcButton_WindowClosedWhileTheReaderStarts_Closes()
+    {
+        var form = RunForm(() => new Form1()); // no pcscd: each start of the reader retries for 3 seconds
+        try
+        {
+            Until(() => Log(form).Contains("Form loaded successfully"), "form loaded", 30);
+            Click(form, "buttonInitializeNfc");
+            Until(() => Log(form).Contains("Initializing NFC reader..."), "reader starting");
+        }
+        finally
+        {
+            CloseForm(form);
+        }
+        Assert.False(uiThread!.IsAlive, "window closed");
+    }
+
+    [Fact]
     public void CardTap_OtpIsPlotted_ServerKeyOpensAuthWindow_OtherKeyRefusedAndLogged()
     {
         var authLog = WriteStore(otpAutoLogin: false);
@@ -207,7 +224,7 @@ public class NordaLorNfcTests
     }
 
     [Fact]
-    public void CardTap_WithOtpAutoLogin_NotifiesServiceAndLogsLogin()
+    public void CardTap_WithOtpAutoLogin_NotifiesServiceAndLogsLogin_NotAgainOnceTheWindowEnded()
     {
         var authLog = WriteStore(otpAutoLogin: true);
         var requests = new System.Collections.Concurrent.BlockingCollection<string>();
@@ -242,6 +259,12 @@ public class NordaLorNfcTests
             Assert.Contains("\"CompletionToken\":\"tok-42\"", verified);
             Assert.Contains($"| NFC: {otp} | User: CORP\\alice | Success: True | Hash matched - Windows login triggered", File.ReadAllText(authLog));
             Assert.Contains("Windows login triggered for: CORP\\alice", Log(form));
+
+            Click(form, "buttonClear"); // the window ends; the same card tapped again logs no one in
+            Until(() => Log(form).Contains("All data cleared successfully"), "cleared");
+            Tap(otp);
+            Until(() => Log(form).Contains("Authentication window expired. New server PublicKey required."), "second tap");
+            Assert.Single(File.ReadAllLines(authLog), l => l.Contains("Windows login triggered"));
         }
         finally
         {
@@ -300,7 +323,7 @@ public class NordaLorNfcTests
     }
 
     [Fact]
-    public void NfcAuthenticationService_MappedTapRaisesCredentials_UnmappedIsLogged()
+    public void NfcAuthenticationService_MappedTapRaisesCredentials_UnmappedIsLogged_PasswordKeptProtected_UnreadableStoreKept()
     {
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nfcauth-" + Guid.NewGuid().ToString("N"))).FullName;
         var config = Path.Combine(dir, "NfcCredentialMapping.json");
@@ -308,6 +331,7 @@ public class NordaLorNfcTests
         store.Settings.LogPath = Path.Combine(dir, "nfc_auth.log");
         store.AddMapping(new NfcCredentialMapping { NfcUid = "CASSIOPEIA-KEY-01", Username = "alice", Domain = "CORP", Password = "s3cret" });
         store.Save(config);
+        Assert.DoesNotContain("s3cret", File.ReadAllText(config));
 
         using var pcscd = new Pcscd(withReader: true);
         using var service = new NfcAuthenticationService();
@@ -322,5 +346,11 @@ public class NordaLorNfcTests
 
         Tap("UNMAPPED-KEY");
         Assert.Contains("| NFC: UNMAPPEDKEY | User: Unknown | Success: False | No mapping found", File.ReadAllText(store.Settings.LogPath));
+
+        File.WriteAllText(config, "{\"mappings\": ["); // a file cut short: no mapping added over it
+        using var again = new NfcAuthenticationService();
+        again.Initialize(config);
+        Assert.False(again.AddNfcMapping("OTHER-KEY", "bob", "."));
+        Assert.Equal("{\"mappings\": [", File.ReadAllText(config));
     }
 }

@@ -33,12 +33,13 @@ public sealed class NordaLorTests : IDisposable
     }
 
     [Fact]
-    public void Start_OpensConnectsAndHeartbeats()
+    public void Start_OpensConnectsAndHeartbeats_LoginTaskNotifies()
     {
         Start();
         Assert.Equal("TCP: Connected, NFC: Disconnected", On(() => Field<Label>("labelConnection").Text));
         WaitFor(() => Log.Contains("Heartbeat response received (Alive)"));
         Assert.Contains("\"Command\":\"Heartbeat\",\"UserId\":\"testUser\"", ServerLog);
+        WaitFor(() => Windows("Authentication.device.initialized.successfully.").Length > 0); // the login task's balloon
     }
 
     [Fact]
