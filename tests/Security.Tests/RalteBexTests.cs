@@ -192,9 +192,9 @@ public class RalteBexTests : IClassFixture<RalteBexService>
     }
 
     [Fact]
-    public void ChangedCodeBytes_RaiseMemoryTamperingAndApiHooking()
+    public void ChangedCodeBytes_RaiseMemoryTampering_ImageBaseIsNoApiEntry()
     {
-        // A process that maps a file read/write/execute low in memory (where MemoryProtector looks), then changes its first byte to a jmp.
+        // A process that maps a file read/write/execute where the kernel puts it (above 2 GB), then changes its first byte to a jmp.
         var script = Path.Combine(_service.Dir, "tamper.py");
         File.WriteAllText(script, """
             import ctypes, os, sys
@@ -202,7 +202,7 @@ public class RalteBexTests : IClassFixture<RalteBexService>
             libc.mmap.restype = ctypes.c_void_p
             libc.mmap.argtypes = [ctypes.c_void_p, ctypes.c_size_t, ctypes.c_int, ctypes.c_int, ctypes.c_int, ctypes.c_long]
             open(sys.argv[1], 'wb').write(b'\x90' * 4096)
-            address = libc.mmap(0x10000000, 4096, 7, 0x01 | 0x100000, os.open(sys.argv[1], os.O_RDWR), 0)
+            address = libc.mmap(None, 4096, 7, 0x01, os.open(sys.argv[1], os.O_RDWR), 0)
             print(hex(address), flush=True)
             sys.stdin.readline()
             ctypes.memmove(address, b'\xe9', 1)
@@ -216,16 +216,15 @@ public class RalteBexTests : IClassFixture<RalteBexService>
         })!;
         try
         {
-            Assert.Equal("0x10000000", tampered.StandardOutput.ReadLine());
+            var address = "0x" + tampered.StandardOutput.ReadLine()!.Substring(2).ToUpperInvariant();
             Thread.Sleep(3000); // the start event registers it with the memory and hook checks
             tampered.StandardInput.WriteLine();
             Assert.Equal("changed", tampered.StandardOutput.ReadLine());
 
             var memory = pipe.Threat(tampered.Id, "MemoryTampering");
-            Assert.Contains("Address: 0x10000000", memory.GetProperty("Details").GetString());
-            var hook = pipe.Threat(tampered.Id, "ApiHooking");
-            Assert.Equal("API hooking detected: hook.bin!EntryPoint", hook.GetProperty("Description").GetString());
-            Assert.Equal("First byte: 0xE9", hook.GetProperty("Details").GetString());
+            Assert.Contains("Address: " + address, memory.GetProperty("Details").GetString());
+            Thread.Sleep(11000); // two hook checks: the jmp sits at the mapping's base, which holds no entry point
+            Assert.DoesNotContain($"API hooking detected: PID={tampered.Id}", _service.ReadLog());
         }
         finally
         {

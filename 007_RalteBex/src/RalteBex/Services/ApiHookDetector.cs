@@ -137,7 +137,7 @@ public partial class ApiHookDetector : IDisposable
             {
                 try
                 {
-                    var baseAddress = module.BaseAddress;
+                    var baseAddress = module.EntryPointAddress;
                     var buffer = new byte[16];
                     int bytesRead;
 

@@ -206,7 +206,7 @@ public partial class MemoryProtector : IDisposable
 
                 address = new IntPtr(mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64());
 
-                if (address.ToInt64() >= 0x7FFFFFFF)
+                if (address.ToInt64() >= 0x7FFFFFFFFFFF)
                 {
                     break;
                 }
