@@ -261,4 +261,28 @@ public class RalteBexProcessEventTests
             Environment.CurrentDirectory = previous;
         }
     }
+
+    [Fact]
+    public void MalformedConfig_StopsTheStartAndLogsWhy()
+    {
+        var dir = Directory.CreateTempSubdirectory("raltebex-").FullName;
+        File.WriteAllText(Path.Combine(dir, @"C:\Dravonix\Security\config.json"), "{ \"ProtectedProcesses\": [\"sleep\" }");
+        using var service = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "RalteBex.dll")}\"")
+        {
+            WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true
+        })!;
+        service.OutputDataReceived += delegate { };
+        service.ErrorDataReceived += delegate { };
+        service.BeginOutputReadLine();
+        service.BeginErrorReadLine();
+        try
+        {
+            Assert.True(service.WaitForExit(30000)); // no start on an empty config: the reason goes to its log
+            Assert.Contains("Failed to load security config", File.ReadAllText(Path.Combine(dir, @"C:\Dravonix\Logs\RalteBex.log")));
+        }
+        finally
+        {
+            try { service.Kill(); } catch (InvalidOperationException) { }
+        }
+    }
 }

@@ -65,9 +65,9 @@ namespace RalteBex.Core
             defaultConfig.Save();
             return defaultConfig;
             }
-            catch
+            catch (Exception ex)
             {
-                return new SecurityConfiguration();
+                throw new Exception($"Failed to load security config: {ex.Message}", ex);
             }
         }
 
