@@ -83,6 +83,7 @@ public class ProcessMonitor : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to setup WMI watchers: {Message}", ex.Message);
+            throw;
         }
     }
 
