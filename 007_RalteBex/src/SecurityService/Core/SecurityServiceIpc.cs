@@ -153,7 +153,10 @@ namespace RalteBex.Core
                             // Process command synchronously to ensure response is sent
                             var response = ProcessCommand(command, _service);
                             var responseJson = JsonSerializer.Serialize(response);
-                            await writer.WriteLineAsync(responseJson);
+                            lock (pipe) // one writer at a time: threat notifications go to this pipe too
+                            {
+                                writer.WriteLine(responseJson);
+                            }
                             _logger.LogInformation("Sent IPC response for command: {Command}, Response length: {Length}", 
                                 command.Command, responseJson.Length);
                         }
@@ -360,7 +363,10 @@ namespace RalteBex.Core
                     if (client.IsConnected)
                     {
                         using var writer = new StreamWriter(client, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
-                        await writer.WriteLineAsync(message);
+                        lock (client)
+                        {
+                            writer.WriteLine(message);
+                        }
                         _logger.LogDebug("Threat notification sent to UI client");
                     }
                     else
