@@ -286,6 +286,10 @@ public class DravonixSecurityWindowsService : BackgroundService
                     {
                         _logger.LogDebug(ex, "Failed to get info for process: {ProcessName}", p.ProcessName);
                     }
+                    finally
+                    {
+                        p.Dispose();
+                    }
                 }
                 
                 _logger.LogInformation("GetProtectedProcesses: Returning {Count} protected processes", result.Count);

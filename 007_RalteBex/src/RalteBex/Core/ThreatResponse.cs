@@ -143,7 +143,7 @@ public class ThreatResponse
     {
         try
         {
-            var process = Process.GetProcessById(processId);
+            using var process = Process.GetProcessById(processId);
             _logger.LogInformation("Terminating process: PID={ProcessId}, Name={ProcessName}", processId, process.ProcessName);
             
             process.Kill();

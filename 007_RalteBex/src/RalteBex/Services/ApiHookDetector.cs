@@ -93,7 +93,7 @@ public partial class ApiHookDetector : IDisposable
         {
             try
             {
-                var process = Process.GetProcessById(processId);
+                using var process = Process.GetProcessById(processId);
                 var snapshot = CreateApiSnapshot(process);
                 
                 lock (_snapshotLock)
@@ -204,7 +204,7 @@ public partial class ApiHookDetector : IDisposable
                     _logger.LogDebug("API hooking detected but process is whitelisted: {ProcessName} (PID={ProcessId})",
                         snapshot.ProcessName, snapshot.ProcessId);
                     
-                    var whitelistedProcess = Process.GetProcessById(snapshot.ProcessId);
+                    using var whitelistedProcess = Process.GetProcessById(snapshot.ProcessId);
                     var whitelistedSnapshot = CreateApiSnapshot(whitelistedProcess);
                     
                     lock (_snapshotLock)
@@ -217,7 +217,7 @@ public partial class ApiHookDetector : IDisposable
                     continue;
                 }
 
-                var process = Process.GetProcessById(snapshot.ProcessId);
+                using var process = Process.GetProcessById(snapshot.ProcessId);
                 var currentSnapshot = CreateApiSnapshot(process);
 
                 foreach (var kvp in snapshot.ApiFunctions)

@@ -120,7 +120,7 @@ public partial class MemoryProtector : IDisposable
         {
             try
             {
-                var process = Process.GetProcessById(processId);
+                using var process = Process.GetProcessById(processId);
                 var snapshot = CreateMemorySnapshot(process);
                 lock (_snapshotLock)
                 {
@@ -276,7 +276,7 @@ public partial class MemoryProtector : IDisposable
 
             try
             {
-                var process = Process.GetProcessById(snapshot.ProcessId);
+                using var process = Process.GetProcessById(snapshot.ProcessId);
 
                 // Create new snapshot
                 var newSnapshot = CreateMemorySnapshot(process);

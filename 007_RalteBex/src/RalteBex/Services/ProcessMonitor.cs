@@ -242,7 +242,7 @@ public class ProcessMonitor : IDisposable
             try
             {
                 // 프로세스가 여전히 존재하는지 확인
-                var process = Process.GetProcessById(processInfo.ProcessId);
+                using var process = Process.GetProcessById(processInfo.ProcessId);
                 
                 // 프로세스 무결성 재검증
                 var currentInfo = await GetProcessInfoAsync(processInfo.ProcessId);
@@ -272,7 +272,7 @@ public class ProcessMonitor : IDisposable
         {
             try
             {
-                var process = Process.GetProcessById(processId);
+                using var process = Process.GetProcessById(processId);
                 var info = new ProcessInfo
                 {
                     ProcessId = processId,
