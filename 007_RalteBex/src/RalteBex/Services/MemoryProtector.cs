@@ -317,9 +317,9 @@ public partial class MemoryProtector : IDisposable
                                 
                                 try
                                 {
-                                    filePath = process.MainModule?.FileName ?? string.Empty;
                                     commandLine = GetProcessCommandLine(snapshot.ProcessId);
                                     parentPid = GetParentProcessId(snapshot.ProcessId);
+                                    filePath = process.MainModule?.FileName ?? string.Empty;
                                 }
                                 catch
                                 {

@@ -283,9 +283,9 @@ public class ProcessMonitor : IDisposable
                 // 파일 경로 및 해시
                 try
                 {
-                    info.ImagePath = process.MainModule?.FileName ?? string.Empty;
                     info.CommandLine = GetCommandLine(processId);
                     info.ParentProcessId = GetParentProcessId(processId);
+                    info.ImagePath = process.MainModule?.FileName ?? string.Empty;
                 }
                 catch
                 {
