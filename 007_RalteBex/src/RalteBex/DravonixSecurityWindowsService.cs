@@ -58,7 +58,7 @@ public class DravonixSecurityWindowsService : BackgroundService
                 // Track threat statistics
                 if (threat.Blocked)
                 {
-                    _threatsBlocked++;
+                    Interlocked.Increment(ref _threatsBlocked);
                     _lastThreat = threat.Timestamp;
                 }
                 if (_ipc != null)

@@ -281,7 +281,7 @@ namespace RalteBex.Core
                 {
                     bool result = service._threatResponse.HandleThreatResponse(processId, shouldBlock: false);
                     _logger.LogInformation("HandleAllowThreat: Result={Result}", result);
-                    return new IpcResponse { Status = "ok", Message = "Threat allowed" };
+                    return new IpcResponse { Status = "ok", Message = result ? "Threat allowed" : "Failed to allow" };
                 }
                 
                 _logger.LogWarning("HandleAllowThreat: Invalid parameters - ProcessId={ProcessId}", processId);
@@ -430,6 +430,13 @@ namespace RalteBex.Core
 
             _isDisposed = true;
             _pipeServer?.Dispose();
+            lock (_clientsLock)
+            {
+                foreach (var client in _connectedClients.ToList())
+                {
+                    client.Dispose();
+                }
+            }
         }
     }
 }
