@@ -39,7 +39,7 @@ public sealed class RalteBexForTellaLin : IDisposable
                                   && ReadShared(@"C:\Dravonix\Logs\RalteBex.log").Contains("Waiting for IPC client connection"), 60);
     }
 
-    private static string ReadShared(string path)
+    public static string ReadShared(string path)
     {
         using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         return reader.ReadToEnd();
@@ -125,13 +125,19 @@ public class TellaLinTests : IClassFixture<RalteBexForTellaLin>
 public class TellaLinWithoutServiceTests
 {
     [Fact]
-    public void Dashboard_WithoutService_ShowsItIsNotConnected()
+    public void Dashboard_WithoutService_ShowsItIsNotConnected_ThenConnectsOnceWhenItStarts()
     {
         using var window = new Dashboard();
         Thread.Sleep(5000);
         Assert.Equal("연결 중...", window.Read(f => TellaLinTests.Field<Label>(f, "_statusLabel").Text));
         Assert.False(window.Read(f => TellaLinTests.Field<TellaLin.Services.SecurityServiceClient>(f, "_securityClient").IsConnected()));
         Assert.Equal(0, window.Read(f => TellaLinTests.Field<ListView>(f, "_processListView").Items.Count));
+
+        using var service = new RalteBexForTellaLin(); // the start retries and the timer's requests meanwhile make one connection
+        TellaLinTests.Until(() => window.Read(f => TellaLinTests.Field<Label>(f, "_statusLabel").Text).Contains("상태: Active"), 30);
+        Thread.Sleep(3000);
+        var log = RalteBexForTellaLin.ReadShared(@"C:\Dravonix\Logs\RalteBex.log");
+        Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(log, "IPC client connected successfully").Count);
     }
 }
 

@@ -18,6 +18,7 @@ public class SecurityServiceClient : IDisposable
     private NamedPipeClientStream? _pipeClient;
     private bool _isDisposed;
     private readonly object _connectionLock = new object();
+    private readonly SemaphoreSlim _connectSemaphore = new SemaphoreSlim(1, 1);
 
     public event EventHandler<ThreatEvent>? ThreatDetected;
     public event EventHandler<SecurityStatus>? StatusUpdated;
@@ -26,8 +27,19 @@ public class SecurityServiceClient : IDisposable
 
     public async Task ConnectAsync()
     {
+        if (!await _connectSemaphore.WaitAsync(0))
+        {
+            return; // 다른 연결 시도가 진행 중
+        }
+
         try
         {
+            if (_pipeClient != null && _pipeClient.IsConnected)
+            {
+                return;
+            }
+
+            _pipeClient?.Dispose();
             _pipeClient = new NamedPipeClientStream(".", PipeName, 
                 PipeDirection.InOut, 
                 PipeOptions.Asynchronous,
@@ -41,6 +53,10 @@ public class SecurityServiceClient : IDisposable
         catch (Exception)
         {
             // 연결 실패는 조용히 무시 (서비스가 아직 시작되지 않았을 수 있음)
+        }
+        finally
+        {
+            _connectSemaphore.Release();
         }
     }
 
