@@ -236,7 +236,7 @@ public class MainForm : Form
     {
         if (InvokeRequired)
         {
-            Invoke(new Action(() => OnThreatDetected(sender, threat)));
+            BeginInvoke(new Action(() => OnThreatDetected(sender, threat)));
             return;
         }
 
