@@ -58,7 +58,7 @@ public class DravonixSecurityWindowsService : BackgroundService
                 // Track threat statistics
                 if (threat.Blocked)
                 {
-                    _threatsBlocked++;
+                    Interlocked.Increment(ref _threatsBlocked);
                     _lastThreat = threat.Timestamp;
                 }
                 if (_ipc != null)
@@ -285,6 +285,10 @@ public class DravonixSecurityWindowsService : BackgroundService
                     catch (Exception ex)
                     {
                         _logger.LogDebug(ex, "Failed to get info for process: {ProcessName}", p.ProcessName);
+                    }
+                    finally
+                    {
+                        p.Dispose();
                     }
                 }
                 

@@ -120,7 +120,7 @@ public partial class MemoryProtector : IDisposable
         {
             try
             {
-                var process = Process.GetProcessById(processId);
+                using var process = Process.GetProcessById(processId);
                 var snapshot = CreateMemorySnapshot(process);
                 lock (_snapshotLock)
                 {
@@ -206,7 +206,7 @@ public partial class MemoryProtector : IDisposable
 
                 address = new IntPtr(mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64());
 
-                if (address.ToInt64() >= 0x7FFFFFFF)
+                if (address.ToInt64() >= 0x7FFFFFFFFFFF)
                 {
                     break;
                 }
@@ -276,7 +276,7 @@ public partial class MemoryProtector : IDisposable
 
             try
             {
-                var process = Process.GetProcessById(snapshot.ProcessId);
+                using var process = Process.GetProcessById(snapshot.ProcessId);
 
                 // Create new snapshot
                 var newSnapshot = CreateMemorySnapshot(process);
@@ -317,9 +317,9 @@ public partial class MemoryProtector : IDisposable
                                 
                                 try
                                 {
-                                    filePath = process.MainModule?.FileName ?? string.Empty;
                                     commandLine = GetProcessCommandLine(snapshot.ProcessId);
                                     parentPid = GetParentProcessId(snapshot.ProcessId);
+                                    filePath = process.MainModule?.FileName ?? string.Empty;
                                 }
                                 catch
                                 {

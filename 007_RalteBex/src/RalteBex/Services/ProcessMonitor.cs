@@ -83,6 +83,7 @@ public class ProcessMonitor : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to setup WMI watchers: {Message}", ex.Message);
+            throw;
         }
     }
 
@@ -241,7 +242,7 @@ public class ProcessMonitor : IDisposable
             try
             {
                 // 프로세스가 여전히 존재하는지 확인
-                var process = Process.GetProcessById(processInfo.ProcessId);
+                using var process = Process.GetProcessById(processInfo.ProcessId);
                 
                 // 프로세스 무결성 재검증
                 var currentInfo = await GetProcessInfoAsync(processInfo.ProcessId);
@@ -271,7 +272,7 @@ public class ProcessMonitor : IDisposable
         {
             try
             {
-                var process = Process.GetProcessById(processId);
+                using var process = Process.GetProcessById(processId);
                 var info = new ProcessInfo
                 {
                     ProcessId = processId,
@@ -282,9 +283,9 @@ public class ProcessMonitor : IDisposable
                 // 파일 경로 및 해시
                 try
                 {
-                    info.ImagePath = process.MainModule?.FileName ?? string.Empty;
                     info.CommandLine = GetCommandLine(processId);
                     info.ParentProcessId = GetParentProcessId(processId);
+                    info.ImagePath = process.MainModule?.FileName ?? string.Empty;
                 }
                 catch
                 {

@@ -153,7 +153,10 @@ namespace RalteBex.Core
                             // Process command synchronously to ensure response is sent
                             var response = ProcessCommand(command, _service);
                             var responseJson = JsonSerializer.Serialize(response);
-                            await writer.WriteLineAsync(responseJson);
+                            lock (pipe) // one writer at a time: threat notifications go to this pipe too
+                            {
+                                writer.WriteLine(responseJson);
+                            }
                             _logger.LogInformation("Sent IPC response for command: {Command}, Response length: {Length}", 
                                 command.Command, responseJson.Length);
                         }
@@ -278,7 +281,7 @@ namespace RalteBex.Core
                 {
                     bool result = service._threatResponse.HandleThreatResponse(processId, shouldBlock: false);
                     _logger.LogInformation("HandleAllowThreat: Result={Result}", result);
-                    return new IpcResponse { Status = "ok", Message = "Threat allowed" };
+                    return new IpcResponse { Status = "ok", Message = result ? "Threat allowed" : "Failed to allow" };
                 }
                 
                 _logger.LogWarning("HandleAllowThreat: Invalid parameters - ProcessId={ProcessId}", processId);
@@ -360,7 +363,10 @@ namespace RalteBex.Core
                     if (client.IsConnected)
                     {
                         using var writer = new StreamWriter(client, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
-                        await writer.WriteLineAsync(message);
+                        lock (client)
+                        {
+                            writer.WriteLine(message);
+                        }
                         _logger.LogDebug("Threat notification sent to UI client");
                     }
                     else
@@ -424,6 +430,13 @@ namespace RalteBex.Core
 
             _isDisposed = true;
             _pipeServer?.Dispose();
+            lock (_clientsLock)
+            {
+                foreach (var client in _connectedClients.ToList())
+                {
+                    client.Dispose();
+                }
+            }
         }
     }
 }
