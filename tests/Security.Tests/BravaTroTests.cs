@@ -124,10 +124,14 @@ public class BravaTroTests
     }
 
     [Fact]
-    public async Task RequestElevationTicket_AllowedPrefixGetsTicket_OtherPathRefused()
+    public async Task RequestElevationTicket_AllowedPrefixGetsTicket_OtherPathRefused_PipesServedWhile2224Taken()
     {
+        using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 2224); // as NordaLor holds it
+        taken.Start();
         using var run = new BravaTroRun();
         await run.StartAsync("{}", """{"ElevationTicketTtlSeconds":90,"ElevationAllowedPathPrefixes":["C:\\Tools\\"]}""");
+        Assert.Contains("Failed to start WiFi Direct listener", run.Log);
+        Assert.DoesNotContain("WiFi Direct listener started", run.Log);
 
         var ticket = await ServiceIpcClient.RequestElevationTicketAsync(@"C:\Tools\setup.exe", "/quiet");
         Assert.Equal("ok", ticket.Status);

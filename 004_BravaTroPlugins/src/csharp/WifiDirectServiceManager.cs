@@ -265,6 +265,7 @@ public class WifiDirectServiceManager : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Failed to start TCP listener: " + ex.Message);
+            throw;
         }
         return Task.CompletedTask;
     }
