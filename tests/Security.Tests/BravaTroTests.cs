@@ -124,12 +124,12 @@ public class BravaTroTests
     }
 
     [Fact]
-    public async Task RequestElevationTicket_AllowedPrefixGetsTicket_OtherPathRefused_PipesServedWhile2224Taken()
+    public async Task RequestElevationTicket_AllowedPrefixGetsTicket_OtherPathOrParentSegmentsRefused_PipesServedWhile2224Taken()
     {
         using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 2224); // as NordaLor holds it
         taken.Start();
         using var run = new BravaTroRun();
-        await run.StartAsync("{}", """{"ElevationTicketTtlSeconds":90,"ElevationAllowedPathPrefixes":["C:\\Tools\\"]}""");
+        await run.StartAsync("{}", """{"ElevationTicketTtlSeconds":90,"ElevationAllowedPathPrefixes":["C:\\Tools\\","/opt/tools/"]}""");
         Assert.Contains("Failed to start WiFi Direct listener", run.Log);
         Assert.DoesNotContain("WiFi Direct listener started", run.Log);
 
@@ -141,5 +141,6 @@ public class BravaTroTests
         var refused = await ServiceIpcClient.RequestElevationTicketAsync(@"C:\Program Files\app.exe");
         Assert.NotEqual("ok", refused.Status);
         Assert.Null(refused.TicketId);
+        Assert.Equal("denied", (await ServiceIpcClient.RequestElevationTicketAsync("/opt/tools/../../usr/bin/app")).Status);
     }
 }

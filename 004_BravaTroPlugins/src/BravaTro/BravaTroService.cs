@@ -225,7 +225,8 @@ public class BravaTroService(WifiDirectServiceManager wifiDirect, ILogger<BravaT
 
     private object RequestElevationTicket(string targetPath, string arguments)
     {
-        if (!_config.ElevationAllowedPathPrefixes.Any(prefix => targetPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+        var fullPath = targetPath.Length == 0 ? "" : Path.GetFullPath(targetPath);
+        if (!_config.ElevationAllowedPathPrefixes.Any(prefix => fullPath.StartsWith(Path.GetFullPath(prefix), StringComparison.OrdinalIgnoreCase)))
         {
             logger.LogWarning("Elevation refused for {Target}: outside the allowed paths.", targetPath);
             return new { Status = "denied", Message = "Target is outside the allowed paths: " + targetPath };
