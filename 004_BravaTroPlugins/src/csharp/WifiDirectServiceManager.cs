@@ -24,6 +24,7 @@ public class WifiDirectServiceManager : IDisposable
     private const int OTP_PORT = 2224;
     private CancellationTokenSource _cancellationTokenSource;
     private System.Timers.Timer _networkMonitorTimer;
+    private NetworkAddressChangedEventHandler _networkAddressChangedHandler;
     private readonly ILogger<WifiDirectServiceManager> _logger;
     private TcpClient _currentTcpClient;
     private NetworkStream _currentNetworkStream;
@@ -101,7 +102,7 @@ public class WifiDirectServiceManager : IDisposable
     private void StartNetworkMonitoring()
     {
         // Monitor network address changes
-        NetworkChange.NetworkAddressChanged += (sender, e) => 
+        NetworkChange.NetworkAddressChanged += _networkAddressChangedHandler = (sender, e) => 
         {
             Task.Run(async () => await CheckWiFiDirectConnectionAsync());
         };
@@ -537,6 +538,7 @@ public class WifiDirectServiceManager : IDisposable
             _cancellationTokenSource?.Dispose();
             _cancellationTokenSource = null;
 
+            NetworkChange.NetworkAddressChanged -= _networkAddressChangedHandler;
             _networkMonitorTimer?.Stop();
             _networkMonitorTimer?.Dispose();
             _networkMonitorTimer = null;
