@@ -23,5 +23,6 @@ public class SettingsRoundTripTests
 
         File.WriteAllText(path, "{ not json");
         Assert.Equal("SERVER", DravonixServiceSettings.Load(path).ActivePlugin);
+        Assert.Equal("{ not json", File.ReadAllText(path)); // a file that fails to load is not overwritten
     }
 }

@@ -57,7 +57,8 @@ namespace BravaTro
             }
             catch
             {
-                // invalid JSON → defaults and write fresh file below if possible
+                // invalid JSON → defaults; the file stays as it is
+                return new DravonixServiceSettings();
             }
 
             var created = new DravonixServiceSettings();
