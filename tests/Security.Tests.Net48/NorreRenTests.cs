@@ -99,6 +99,9 @@ public class NorreRenTests
             import.Text = "000102030405060708090a0b0c0d0e0f101112131415161718191a1b1c1d1e1f";
             Assert.Equal("Key saved.", Click(form, "Save imported key"));
             Assert.Equal(Enumerable.Range(0, 32).Select(i => (byte)i), File.ReadAllBytes(keyPath));
+            import.Text = "101112131415161718191a1b1c1d1e1f"; // 16-byte hex key
+            Assert.Equal("Key saved.", Click(form, "Save imported key"));
+            Assert.Equal(Enumerable.Range(16, 16).Select(i => (byte)i), File.ReadAllBytes(keyPath));
             import.Text = Convert.ToBase64String(Enumerable.Range(100, 20).Select(i => (byte)i).ToArray());
             Assert.Equal("Key saved.", Click(form, "Save imported key"));
             Assert.Equal(Enumerable.Range(100, 20).Select(i => (byte)i), File.ReadAllBytes(keyPath));

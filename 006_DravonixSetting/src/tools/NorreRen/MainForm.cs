@@ -163,7 +163,7 @@ public class MainForm : Form
             {
                 var text = _mvpImport.Text.Trim().Replace(" ", "").Replace("\r", "").Replace("\n", "");
                 byte[] key;
-                if (text.Length == 64 && text.All(Uri.IsHexDigit))
+                if (text.Length % 2 == 0 && text.All(Uri.IsHexDigit))
                     key = Convert.FromHexString(text);
                 else
                     key = Convert.FromBase64String(text);
