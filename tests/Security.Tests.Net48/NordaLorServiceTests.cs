@@ -22,7 +22,7 @@ public sealed class NordaLorServiceTests : IDisposable
     public NordaLorServiceTests() => Environment.CurrentDirectory = dir; // the programs' C:\... files land here
 
     [Fact]
-    public void WifiDirectOtp_MatchingHashVerifiedWithServer_WrongOneRefused()
+    public void WifiDirectOtp_MatchingHashVerifiedWithServer_WrongOneRefused_TakenPortFails()
     {
         Sirius();
         StartForm(() => new Form1());
@@ -35,6 +35,9 @@ public sealed class NordaLorServiceTests : IDisposable
         Phone("--otp", Text("textBoxOTP") == "1234567890" ? "1234567891" : "1234567890");
         WaitFor(() => Log.Contains("❌ WiFi Direct authentication failed: Hash does not match server PublicKey."));
         Assert.Equal(2, Count("OTP verification successful on server"));
+
+        // a second listener on the port this one holds reports that it failed to start
+        Assert.False(On(() => { using var other = new WifiDirectManager(); return other.StartListeningAsync().Result; }));
     }
 
     [Fact]

@@ -219,6 +219,7 @@ namespace NordaLor
             catch (Exception ex)
             {
                 OnOutput?.Invoke($"Failed to start TCP listener: {ex.Message}");
+                throw;
             }
         }
 
