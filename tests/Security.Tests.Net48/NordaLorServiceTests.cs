@@ -22,7 +22,7 @@ public sealed class NordaLorServiceTests : IDisposable
     public NordaLorServiceTests() => Environment.CurrentDirectory = dir; // the programs' C:\... files land here
 
     [Fact]
-    public void WifiDirectOtp_MatchingHashVerifiedWithServer_WrongOneRefused_TakenPortFails()
+    public void WifiDirectOtp_MatchingHashVerifiedWithServer_WrongOneRefused_EachLinkReadAndClosedApart_TakenPortFails()
     {
         Sirius();
         StartForm(() => new Form1());
@@ -35,6 +35,21 @@ public sealed class NordaLorServiceTests : IDisposable
         Phone("--otp", Text("textBoxOTP") == "1234567890" ? "1234567891" : "1234567890");
         WaitFor(() => Log.Contains("❌ WiFi Direct authentication failed: Hash does not match server PublicKey."));
         Assert.Equal(2, Count("OTP verification successful on server"));
+
+        // a phone link that stays open while a second one comes: each is read, and closed, on its own
+        void Send(TcpClient link) => link.GetStream().Write(Encoding.UTF8.GetBytes($"OTP:{Text("textBoxOTP")}\n"), 0, 15);
+        using var first = new TcpClient("127.0.0.1", 2224) { ReceiveTimeout = 10000 };
+        WaitFor(() => Count("WiFi Direct TCP connection established") == 3);
+        using var second = new TcpClient("127.0.0.1", 2224);
+        WaitFor(() => Count("WiFi Direct TCP connection established") == 4);
+        Send(first);
+        WaitFor(() => Count("OTP verification successful on server") == 3);
+        Send(first);
+        WaitFor(() => Count("OTP verification successful on server") == 4);
+        first.Client.Shutdown(SocketShutdown.Send);
+        Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1)); // NordaLor closes the first link, not the second
+        Send(second);
+        WaitFor(() => Count("OTP verification successful on server") == 5);
 
         // a second listener on the port this one holds reports that it failed to start
         Assert.False(On(() => { using var other = new WifiDirectManager(); return other.StartListeningAsync().Result; }));

@@ -236,7 +236,7 @@ namespace NordaLor
 
                 while (client.Connected && !(_cancellationTokenSource?.Token.IsCancellationRequested ?? false))
                 {
-                    int bytesRead = await _networkStream.ReadAsync(buffer, 0, buffer.Length, _cancellationTokenSource?.Token ?? CancellationToken.None);
+                    int bytesRead = await client.GetStream().ReadAsync(buffer, 0, buffer.Length, _cancellationTokenSource?.Token ?? CancellationToken.None);
                     if (bytesRead == 0) break; // Connection closed
 
                     string received = Encoding.UTF8.GetString(buffer, 0, bytesRead);
@@ -300,10 +300,12 @@ namespace NordaLor
             }
             finally
             {
-                _networkStream?.Close();
-                _tcpClient?.Close();
-                _networkStream = null;
-                _tcpClient = null;
+                client.Close();
+                if (_tcpClient == client)
+                {
+                    _networkStream = null;
+                    _tcpClient = null;
+                }
             }
         }
 
