@@ -251,6 +251,7 @@ namespace NordaLor
         {
             Logger.Log("Starting server data receive loop", txtOutput);
             var pendingData = new StringBuilder();
+            var utf8Decoder = Encoding.UTF8.GetDecoder(); // keeps a character split across two reads
             try
             {
                 while (isTcpConnected && !cancellationTokenSource.Token.IsCancellationRequested)
@@ -295,7 +296,8 @@ namespace NordaLor
                         break;
                     }
 
-                    string receivedData = Encoding.UTF8.GetString(buffer, 0, receivedBytes);
+                    char[] receivedChars = new char[Encoding.UTF8.GetMaxCharCount(receivedBytes)];
+                    string receivedData = new string(receivedChars, 0, utf8Decoder.GetChars(buffer, 0, receivedBytes, receivedChars, 0));
                     pendingData.Append(receivedData);
                     Logger.Log($"Received {receivedBytes} bytes: {receivedData}", txtOutput);
 
