@@ -217,7 +217,7 @@ public class RalteBexTests : IClassFixture<RalteBexService>
         try
         {
             var address = "0x" + tampered.StandardOutput.ReadLine()!.Substring(2).ToUpperInvariant();
-            Thread.Sleep(3000); // the start event registers it with the memory and hook checks
+            Thread.Sleep(8000); // the start event registers it; a memory check (every 5 s) then reads the mapping's first bytes
             tampered.StandardInput.WriteLine();
             Assert.Equal("changed", tampered.StandardOutput.ReadLine());
 
