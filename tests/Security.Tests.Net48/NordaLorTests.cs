@@ -33,13 +33,12 @@ public sealed class NordaLorTests : IDisposable
     }
 
     [Fact]
-    public void Start_OpensConnectsAndHeartbeats_LoginTaskNotifies()
+    public void Start_OpensConnectsAndHeartbeats()
     {
         Start();
         Assert.Equal("TCP: Connected, NFC: Disconnected", On(() => Field<Label>("labelConnection").Text));
         WaitFor(() => Log.Contains("Heartbeat response received (Alive)"));
         Assert.Contains("\"Command\":\"Heartbeat\",\"UserId\":\"testUser\"", ServerLog);
-        WaitFor(() => Windows("Authentication.device.initialized.successfully.").Length > 0); // the login task's balloon
     }
 
     [Fact]

@@ -15,7 +15,7 @@ namespace NordaLor
         private bool isDisposed;
         private string deviceId;
         private bool isAuthenticationEnabled;
-        private readonly bool notificationsEnabled = true;
+        private readonly bool notificationsEnabled;
         private readonly CancellationTokenSource notificationCts = new CancellationTokenSource();
 
         public DravonixLoginTask()
