@@ -27,7 +27,7 @@ public sealed class RalteBexForTellaLin : IDisposable
         TellaLinTests.Run("chmod", $"+x \"{Blacklisted}\"").WaitForExit();
         var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')); // tests/Security.Tests.Net48/bin/<Configuration>/net48
         var root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var ralteBex = Path.Combine(root, "007_RalteBex", "bin", bin.Parent.Name, "net10.0", "RalteBex.dll");
+        var ralteBex = Path.Combine(root, "src", "RalteBex", "bin", bin.Parent.Name, "net10.0", "RalteBex.dll");
         _service = Process.Start(new ProcessStartInfo("dotnet", $"\"{ralteBex}\"")
         {
             WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true
