@@ -154,7 +154,7 @@ public sealed class NordaLorServiceTests : IDisposable
         Directory.CreateDirectory(@"C:\Dravonix\Logs");
         File.WriteAllBytes(@"C:\Dravonix\mvp_hmac.key", Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray());
         File.WriteAllText(@"C:\Dravonix\setting.json", "{\"security\":{\"require_2fa\":" + (require2Fa ? "true" : "false") + "}}");
-        Start("dotnet", $"\"{Path.Combine(Repo, "004_BravaTroPlugins", "bin", "Debug", "net10.0", "BravaTro.dll")}\"");
+        Start("dotnet", $"\"{Path.Combine(Repo, "src", "BravaTro", "bin", "Debug", "net10.0", "BravaTro.dll")}\"");
         WaitFor(() => Output.Contains("MVP session started"), 30);
     }
 
