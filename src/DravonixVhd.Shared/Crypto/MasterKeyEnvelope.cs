@@ -5,7 +5,7 @@ namespace DravonixVhd.Shared.Crypto;
 
 /// <summary>
 /// Master-key file protected with passphrase (AES-256-GCM).
-/// Layout: DRAVONIX (5) + version(1) + salt(16) + nonce(12) + tag(16) + ciphertext(32)
+/// Layout: DRAVONIX (8) + version(1) + salt(16) + nonce(12) + tag(16) + ciphertext(32)
 /// </summary>
 public static class MasterKeyEnvelope
 {
