@@ -444,9 +444,9 @@ internal sealed class MainForm : Form
         var idx = _cmbSetDrive.Items.IndexOf(drvNorm + ":");
         _cmbSetDrive.SelectedIndex = idx >= 0 ? idx : 5;
         _txtSetCom.Text = o.Esp32SerialPort ?? "COM5";
-        _numSetBaud.Value = (decimal)Math.Clamp(o.Esp32BaudRate, (int)_numSetBaud.Minimum, (int)_numSetBaud.Maximum);
+        _numSetBaud.Value = Math.Clamp(o.Esp32BaudRate, (int)_numSetBaud.Minimum, (int)_numSetBaud.Maximum);
         _txtSetMaster.Text = o.MasterKeyFile ?? "";
-        _numSetAutoLock.Value = (decimal)Math.Clamp(o.AutoLockIdleMinutes, (int)_numSetAutoLock.Minimum, (int)_numSetAutoLock.Maximum);
+        _numSetAutoLock.Value = Math.Clamp(o.AutoLockIdleMinutes, (int)_numSetAutoLock.Minimum, (int)_numSetAutoLock.Maximum);
         _txtSetLogDir.Text = o.LogDirectory ?? "";
     }
 
