@@ -151,8 +151,6 @@ public class SecurityServiceClient : IDisposable
                     {
                         try
                         {
-                            var arrayLength = dataProp.GetArrayLength();
-                            
                             try
                             {
                                 var processes = JsonSerializer.Deserialize<List<ProcessInfo>>(dataProp.GetRawText());

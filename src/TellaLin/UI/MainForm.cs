@@ -408,13 +408,11 @@ public class MainForm : Form
             }
             
             // 프로세스 리스트 표시
-            var successCount = 0;
             foreach (var process in processes.OrderBy(p => p.ProcessName))
             {
                 try
                 {
-                    var processIdValue = process.ProcessId;
-                    var item = new ListViewItem(processIdValue.ToString());
+                    var item = new ListViewItem(process.ProcessId.ToString());
                     item.SubItems.Add(process.ProcessName);
                     item.SubItems.Add("보호 중");
                     item.SubItems.Add(process.IsSigned ? "서명됨" : "미서명");
@@ -425,7 +423,6 @@ public class MainForm : Form
                     }
                     item.SubItems.Add(displayPath);
                     _processListView.Items.Add(item);
-                    successCount++;
                 }
                 catch (Exception)
                 {
