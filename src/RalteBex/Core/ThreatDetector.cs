@@ -25,7 +25,7 @@ namespace RalteBex.Core
         /// </summary>
         public async Task<ThreatEvent?> AnalyzeProcessAsync(ProcessInfo processInfo)
         {
-            var threat = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // Check blacklist
                 if (processInfo.IsBlacklisted)
@@ -65,8 +65,6 @@ namespace RalteBex.Core
 
                 return null;
             });
-
-            return threat;
         }
 
         /// <summary>
