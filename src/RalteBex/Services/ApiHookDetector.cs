@@ -137,11 +137,11 @@ public partial class ApiHookDetector : IDisposable
             {
                 try
                 {
-                    var baseAddress = module.EntryPointAddress;
+                    var entryPointAddress = module.EntryPointAddress;
                     var buffer = new byte[16];
                     int bytesRead;
 
-                    if (ReadProcessMemory(process.Handle, baseAddress, buffer, buffer.Length, out bytesRead) &&
+                    if (ReadProcessMemory(process.Handle, entryPointAddress, buffer, buffer.Length, out bytesRead) &&
                         bytesRead == buffer.Length)
                     {
                         var apiKey = $"{module.ModuleName}!EntryPoint";
