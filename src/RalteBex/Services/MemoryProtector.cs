@@ -171,9 +171,9 @@ public partial class MemoryProtector : IDisposable
             while (true)
             {
                 MEMORY_BASIC_INFORMATION mbi;
-                int result = Marshal.SizeOf(typeof(MEMORY_BASIC_INFORMATION));
+                int mbiSize = Marshal.SizeOf(typeof(MEMORY_BASIC_INFORMATION));
 
-                if (!VirtualQueryEx(process.Handle, address, out mbi, (uint)result))
+                if (!VirtualQueryEx(process.Handle, address, out mbi, (uint)mbiSize))
                 {
                     break;
                 }
