@@ -643,11 +643,11 @@ namespace NordaLor
                             try
                             {
                                 var eventSecurity = new EventWaitHandleSecurity();
-                                var eveningsAce = new EventWaitHandleAccessRule(
+                                var everyoneAce = new EventWaitHandleAccessRule(
                                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                                     EventWaitHandleRights.Synchronize,
                                     AccessControlType.Allow);
-                                eventSecurity.AddAccessRule(eveningsAce);
+                                eventSecurity.AddAccessRule(everyoneAce);
                                 eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                 eventHandle.SetAccessControl(eventSecurity);
                                 Logger.Log($"Signal2FA: Event created new with security (created={eventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
@@ -782,11 +782,11 @@ namespace NordaLor
                                             try
                                             {
                                                 var eventSecurity = new EventWaitHandleSecurity();
-                                                var eveningsAce = new EventWaitHandleAccessRule(
+                                                var everyoneAce = new EventWaitHandleAccessRule(
                                                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                                                     EventWaitHandleRights.Synchronize,
                                                     AccessControlType.Allow);
-                                                eventSecurity.AddAccessRule(eveningsAce);
+                                                eventSecurity.AddAccessRule(everyoneAce);
                                                 eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                                 preEventHandle.SetAccessControl(eventSecurity);
                                                 Logger.Log($"Pre-created event with security (created={preEventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
