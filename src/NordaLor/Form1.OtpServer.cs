@@ -526,7 +526,7 @@ namespace NordaLor
                 StartAuthTimer();
                 Logger.Log("Authentication window started for WiFi Direct OTP", txtOutput);
 
-                await GenerateOTPAsync(textBoxUserId.Text, 2223, txtOutput);
+                await GenerateOTPAsync(textBoxUserId.Text, clientPort, txtOutput);
                 Logger.Log($"Generated OTP for {textBoxUserId.Text}: Waiting for server response and WiFi Direct OTP from Cassiopeia", txtOutput);
             }
             catch (Exception ex)
@@ -707,7 +707,7 @@ namespace NordaLor
                         try
                         {
                             // Generate OTP and request it from server
-                            await GenerateOTPAsync(textBoxUserId.Text, 2223, txtOutput);
+                            await GenerateOTPAsync(textBoxUserId.Text, clientPort, txtOutput);
                             Logger.Log($"Requested OTP {i + 1}", txtOutput);
                             await Task.Delay(500, cancellationTokenSource.Token);
                         }
