@@ -65,10 +65,9 @@ public sealed class ElevationApprovalForm : Form
         buttonRow.Controls.Add(_requestTicketBtn);
         buttonRow.Controls.Add(_runBrokerBtn);
 
-        TextBox ticketBox = new TextBox { Dock = DockStyle.Fill };
-        ticketBox.ReadOnly = true;
-        ticketBox.PlaceholderText = "Ticket id appears after Request";
-        _ticketBox = ticketBox;
+        _ticketBox = new TextBox { Dock = DockStyle.Fill };
+        _ticketBox.ReadOnly = true;
+        _ticketBox.PlaceholderText = "Ticket id appears after Request";
 
         layout.Controls.Add(_statusLabel, 0, 0);
         layout.Controls.Add(pathRow, 0, 1);
