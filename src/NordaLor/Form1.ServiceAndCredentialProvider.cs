@@ -632,7 +632,7 @@ namespace NordaLor
                     try
                     {
                         eventHandle = EventWaitHandle.OpenExisting("Global\\NordaLor2FAEvent");
-                        Logger.Log($"Signal2FA: Event opened existing: {"Global\\NordaLor2FAEvent"}", txtOutput);
+                        Logger.Log($"Signal2FA: Event opened existing: Global\\NordaLor2FAEvent", txtOutput);
                     }
                     catch (System.Threading.WaitHandleCannotBeOpenedException)
                     {
@@ -650,7 +650,7 @@ namespace NordaLor
                                 eventSecurity.AddAccessRule(everyoneAce);
                                 eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                 eventHandle.SetAccessControl(eventSecurity);
-                                Logger.Log($"Signal2FA: Event created new with security (created={eventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
+                                Logger.Log($"Signal2FA: Event created new with security (created={eventCreated}): Global\\NordaLor2FAEvent", txtOutput);
                             }
                             catch (Exception ex)
                             {
@@ -659,7 +659,7 @@ namespace NordaLor
                         }
                         else
                         {
-                            Logger.Log($"Signal2FA: Event created new (created={eventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
+                            Logger.Log($"Signal2FA: Event created new (created={eventCreated}): Global\\NordaLor2FAEvent", txtOutput);
                         }
                     }
 
@@ -757,7 +757,7 @@ namespace NordaLor
                                     bool mutexCreated;
                                     using (var mutex = new Mutex(false, "Global\\NordaLor2FAMutex", out mutexCreated))
                                     {
-                                        Logger.Log($"Pre-created mutex (created={mutexCreated}): {"Global\\NordaLor2FAMutex"}", txtOutput);
+                                        Logger.Log($"Pre-created mutex (created={mutexCreated}): Global\\NordaLor2FAMutex", txtOutput);
                                     }
                                 }
                                 catch (Exception ex)
@@ -772,7 +772,7 @@ namespace NordaLor
                                     try
                                     {
                                         preEventHandle = EventWaitHandle.OpenExisting("Global\\NordaLor2FAEvent");
-                                        Logger.Log($"Pre-opened existing event: {"Global\\NordaLor2FAEvent"}", txtOutput);
+                                        Logger.Log($"Pre-opened existing event: Global\\NordaLor2FAEvent", txtOutput);
                                     }
                                     catch (System.Threading.WaitHandleCannotBeOpenedException)
                                     {
@@ -789,7 +789,7 @@ namespace NordaLor
                                                 eventSecurity.AddAccessRule(everyoneAce);
                                                 eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
                                                 preEventHandle.SetAccessControl(eventSecurity);
-                                                Logger.Log($"Pre-created event with security (created={preEventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
+                                                Logger.Log($"Pre-created event with security (created={preEventCreated}): Global\\NordaLor2FAEvent", txtOutput);
                                             }
                                             catch (Exception ex)
                                             {
@@ -798,7 +798,7 @@ namespace NordaLor
                                         }
                                         else
                                         {
-                                            Logger.Log($"Pre-created event (created={preEventCreated}): {"Global\\NordaLor2FAEvent"}", txtOutput);
+                                            Logger.Log($"Pre-created event (created={preEventCreated}): Global\\NordaLor2FAEvent", txtOutput);
                                         }
                                     }
                                     
